@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Linq.Expressions;
+using System.Threading;
+using System.Globalization;
+
+namespace Logos
+{
+    /// <summary>
+    /// The NUMBERP statement.
+    /// </summary>
+    public sealed class NumberPStatement : LogoExpression
+    {
+        #region constructor
+
+        /// <summary>
+        /// The instance delegate for the reflection.
+        /// </summary>
+        public static Func<TokenQueue, Parser, ParameterExpression, bool, LogoExpression> Get = GetImplementation;
+
+        /// <summary>
+        /// Creates a new statement instance.
+        /// </summary>
+        /// <param name="scan">The queue with the input.</param>
+        /// <param name="parent">The parent parser.</param>
+        /// <param name="wExpr">The output writer of the statement.</param>
+        /// <param name="enclosed">Enclosed in parenthesis?</param>
+        /// <returns>
+        /// The new LOGO language statement; null if no LOGO language statement exists at the 
+        /// current position.
+        /// </returns>
+        private static NumberPStatement GetImplementation(TokenQueue scan, Parser parent, ParameterExpression wExpr, bool enclosed)
+        {
+            try { return new NumberPStatement(scan, parent, wExpr); }
+            catch
+            {
+                if (scan.Buffer != null && scan.Buffer.IsCorrect)
+                    scan.Buffer.Error = ParserMessages.ParserStopped;
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The private constructor.
+        /// </summary>
+        /// <param name="scan">The queue with the input.</param>
+        /// <param name="parent">The parent parser.</param>
+        /// <param name="wExpr">The output writer of the statement.</param>
+        private NumberPStatement(TokenQueue scan, Parser parent, ParameterExpression wExpr)
+            : base(scan, parent, LogoExpression.ReturnType.Null)
+        {
+            this.Class = UiClass.Keyword;
+            this.Name = Keywords.NUMBERP;
+
+            // Read statement name and check that the first token is the correct identifier
+            this.ParseFirstToken();
+            if (this.FirstToken.Hash == NumberPStatement.hashNumberP ||
+                this.FirstToken.Hash == NumberPStatement.hashNumberP1)
+            {
+                // Read the argument of the function:
+                LogoExpression e = LogoExpression.ParseArgExpression(
+                    this.mainInputScan,
+                    this,
+                    wExpr,
+                    false,
+                    default(CancellationToken),
+                    FnCallMode.Call,
+                    "arg");
+                if (e == null)
+                {
+                    this.Error = ParserMessages.ExprFormat;
+                    return;
+                }
+
+                // Check and return type:
+                this.subexprList.Add(e);
+                this.LastToken = e.LastToken;
+                this.End = this.LastToken;
+                if (!e.IsCorrect) { this.IsCorrect = false; return; }
+                if (e.RunType == ReturnType.Null)
+                { e.Error = ParserMessages.ExpectedValue; return; }
+                if (e.RunType == ReturnType.Newline)
+                { e.Error = ParserMessages.UnexpectedEnd; return; }
+
+                // Check for the repeat counter function; overrides this function.
+                this.RepCounting = e.RepCounting;
+
+                // Prepare variables used by the output code blocks:
+                ParameterExpression valExpr = Expression.Variable(typeof(double), "val");
+                List<Expression> list = new List<Expression>();
+
+                // Parse return type into relative code block:
+                switch (e.RunType)
+                {
+                    case ReturnType.Double:
+                        this.expression = Expression.Constant(true, typeof(bool));
+                        this.ConstValue = true;
+                        this.IsConstant = true;
+                        break;
+                    case ReturnType.String:
+                        ParameterExpression strExpr = Expression.Variable(typeof(string), "str");
+                        list.Add(Expression.Assign(strExpr, e.Expr));
+                        if (e.CanOutputBlock) list.Add(LogoExpression.ThrowIfOutputReq(wExpr, e));
+                        list.Add(Expression.Call(
+                            LogoExpression.m_Double_TryParse,
+                            strExpr,
+                            Expression.Constant(NumberStyles.Float, typeof(NumberStyles)),
+                            Expression.Constant(Configuration.NumFormat, typeof(NumberFormatInfo)),
+                            valExpr));
+                        this.expression = Expression.Block(
+                            typeof(bool),
+                            new ParameterExpression[] { strExpr, valExpr },
+                            list);
+                        break;
+                    case ReturnType.Var:
+                        ParameterExpression varExpr = Expression.Variable(typeof(object), "var");
+                        ParameterExpression resExpr = Expression.Variable(typeof(bool), "result");
+                        list.Add(Expression.Assign(varExpr, e.Expr));
+                        list.Add(LogoExpression.ProcessPromise(varExpr)); // process on demand expressions.
+                        if (e.CanOutputBlock) list.Add(LogoExpression.ThrowIfOutputReq(wExpr, e));
+                        list.Add(LogoExpression.ThrowIfNull(varExpr, wExpr, e));
+                        list.Add(Expression.IfThenElse(
+                            Expression.TypeIs(varExpr, typeof(double)),
+                            Expression.Assign(resExpr, Expression.Constant(true)),
+                            Expression.IfThenElse(
+                                Expression.TypeIs(varExpr, typeof(string)),
+                                Expression.Assign(resExpr, Expression.Call(
+                                    LogoExpression.m_Double_TryParse,
+                                    Expression.Convert(varExpr, typeof(string)),
+                                    Expression.Constant(NumberStyles.Float, typeof(NumberStyles)),
+                                    Expression.Constant(Configuration.NumFormat, typeof(NumberFormatInfo)),
+                                    valExpr)),
+                                Expression.Assign(resExpr, Expression.Constant(false)))));
+                        list.Add(resExpr);
+
+                        this.expression = Expression.Block(
+                            typeof(bool),
+                            new ParameterExpression[] { varExpr, valExpr, resExpr },
+                            list);
+                        break;
+                    default:
+                        this.expression = Expression.Constant(false, typeof(bool));
+                        this.ConstValue = false;
+                        this.IsConstant = true;
+                        break;
+                }
+
+                // Set RunType:
+                this.RunType = ReturnType.Bool;
+                return;
+            }
+            this.Error = ParserMessages.UnexpectedToken;
+        }
+        #endregion
+        #region private members
+
+        /// <summary>
+        /// Hashcodes of the identifiers.
+        /// </summary>
+        private static readonly int
+            hashNumberP = Keywords.NUMBERP.GetHashCode(),
+            hashNumberP1 = Keywords.NUMBERP1.GetHashCode();
+        #endregion
+    }
+}

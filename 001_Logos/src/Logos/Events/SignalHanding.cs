@@ -1,0 +1,4 @@
+namespace Logos
+{
+    public delegate void TurtleInteractionEventHandler(object sender, TurtleInteractionEventArgs ev);
+}

@@ -1,0 +1,4 @@
+namespace Logos
+{
+    public enum Language { PL= 1, EN, IT }
+}

@@ -1,0 +1,4 @@
+namespace Logos
+{
+    public enum FnCallMode : byte { Call, Dot, Use }
+}

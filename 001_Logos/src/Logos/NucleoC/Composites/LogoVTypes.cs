@@ -1,0 +1,4 @@
+namespace Logos
+{
+    public enum ArgumentType { Required, Optional, Rest }
+}

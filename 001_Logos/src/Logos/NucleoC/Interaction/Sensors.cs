@@ -1,0 +1,4 @@
+namespace Logos
+{
+    public enum ArcMode { Center, Left, Right }
+}

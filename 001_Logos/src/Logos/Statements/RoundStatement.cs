@@ -1,0 +1,93 @@
+using Logos.Expressions;
+using d = System.Diagnostics.Debug;
+using How = Logos.ParserMessages;
+using LogoParams = System.Tuple<Logos.LogoExpression, System.Linq.Expressions.ParameterExpression>;
+using System;
+using System.Linq.Expressions;
+using System.Reflection;
+
+namespace Logos
+{
+    /// <summary>
+    /// The Round primitive method of the Logo language.
+    /// </summary>
+    public sealed class RoundStatement : LogoExpression
+    {
+        public static Func<TokenQueue, Parser, ParameterExpression, bool, LogoExpression> Get = GetImplementation;
+
+        private static LogoExpression GetImplementation(TokenQueue scan, Parser parent, ParameterExpression wExpr, bool enclosed)
+        {
+            try
+            {
+                return new RoundStatement(scan, parent, wExpr);
+            }
+            catch
+            {
+                // Clean up any partial tokenization done by this failed attempt to parse.
+                if (scan.Buffer != null && scan.Buffer.IsCorrect)
+                    scan.Buffer.Error = ParserMessages.ParserStopped;
+
+                // Return null result from this construction 
+                return null;
+            }
+        }
+
+        private RoundStatement(TokenQueue scan, Parser parent, ParameterExpression wExpr)
+            : base(scan, parent, ReturnType.Null)
+        {
+            Class = UiClass.Primitive;
+            Name = MathNames.ROUND;
+
+            ParseFirstToken();
+            if (FirstToken.Hash == hashRound)
+            {
+                // Parse the argument as an expression
+                LogoExpression firstVal = ParseArgExpression(mainInputScan, this, wExpr, false, default(System.Threading.CancellationToken), FnCallMode.Call, "arg");
+                if (firstVal == null)
+                {
+                    Error = ParserMessages.ExprFormat;
+                    return;
+                }
+                LastToken = firstVal.LastToken;
+                subexprList.Add(firstVal);
+
+                if (!firstVal.IsCorrect || !IsNumValue(firstVal))
+                    { IsCorrect = false; return; }
+
+                // Copy rtChanged flag to indicate if caching is invalid.
+                RepCounting = firstVal.RepCounting;
+
+                if (firstVal.IsConstant)
+                {
+                    // We can evaluate this at construction-time and store it.
+                    double v;
+                    if (!ParseNumConst(firstVal, out v))
+                        { IsCorrect = false; return; }
+
+                    // Do the evaluation and store the ConstValue.
+                    ConstValue = Math.Round(v);
+
+                    // Convert the constant to C# code.
+                    expression = Expression.Constant(ConstValue, typeof(double));
+                    IsConstant = true;
+                }
+                else
+                {
+                    expression = Expression.Call(m_Round, ParseNumValue(firstVal, wExpr));
+                }
+                RunType = ReturnType.Double;
+                End = LastToken;
+                return;
+            }
+
+            // Bad first word
+            Error = How.UnexpectedToken;
+        }
+
+
+        // *** Data
+
+        private static readonly int hashRound = MathNames.ROUND.GetHashCode();
+        private static readonly MethodInfo m_Round = typeof(Math).GetMethod("Round", new Type[] { typeof(double) });
+    }
+}

@@ -1,0 +1,4 @@
+namespace Logos
+{
+    public enum BkgMode { Color, Image, Fx }
+}

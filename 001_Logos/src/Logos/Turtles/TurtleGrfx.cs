@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace Logos
+{
+    public enum WorldParameter : byte { ScaleX, ScaleY, ScaleXY, CenterX, CenterY, CenterXY, Antialiasing, Refresh }
+}

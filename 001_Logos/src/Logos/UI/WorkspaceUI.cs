@@ -1,0 +1,7 @@
+namespace Logos
+{
+    public interface ILogoUiSlider : ILogoUiControl
+    {
+        void SetRange(double min, double max, double step = 0d);
+    }
+}

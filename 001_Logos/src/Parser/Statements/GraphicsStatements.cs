@@ -1,0 +1,9 @@
+using System.Linq.Expressions;
+using Logos.Expressions;
+using Logos.Utility;
+using Logos.Functions;
+using Logos.Functions.TurtleFuncs;
+
+namespace Logos
+{
+}
