@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Reflection;
 using System.Reflection.Emit;
-using Logos.Utility;
 using Microsoft.Win32;
 
 namespace Logos

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading;
-using Keywords = Logos.Resources.Keywords;
 
 
 namespace Logos

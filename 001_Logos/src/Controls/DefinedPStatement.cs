@@ -75,7 +75,7 @@ namespace Logos
                 if (a.IsConstant)
                 {
                     this.ConstName = true;
-                    NameValue = a.ConstValue;
+                    NameValue = Convert.ToString(a.ConstValue, Configuration.NumFormat);
                     this.NameHash = NameValue.ToLower().GetHashCode();
                     NameExpr = null;
                     if (HasNotGlobalFunction(NameValue) || Parser.IdentifierDefined(NameValue))

@@ -77,7 +77,7 @@ namespace Logos
                 mainInputScan.BufferFront();
                 switch (mainInputScan.Buffer.Class)
                 {
-                    case Token.TClass.Word:
+                    case Token.TClass.String:
                         {
                             LastToken = mainInputScan.FlushBuffer();
                             FuncName = LastToken.CodeLower;

@@ -88,10 +88,10 @@ namespace Logos {
                     Expression.Block(
                         Expression.Call(wExpr, Workspace.m_setError, Expression.Constant(ParserMessages.ExpectedStringOrList)),
                         Expression.Throw(Expression.New(LogoRunException.c_Token_Token_str, Expression.Constant(arg.FirstToken, typeof(Token)),Expression.Constant(arg.LastToken, typeof(Token)),
-                                    Expression.Call(wExpr, LogoExpression.Workspace.m_getError))));
+                                    Expression.Call(wExpr, Workspace.m_getError))));
                 var assignError =
                     Expression.Throw(Expression.New(LogoRunException.c_Token_Token_str, Expression.Constant(arg.FirstToken, typeof(Token)), Expression.Constant(arg.LastToken, typeof(Token)),
-                                Expression.Call(wExpr, LogoExpression.Workspace.m_getError)));
+                                Expression.Call(wExpr, Workspace.m_getError)));
                 var ppVar = Expression.Variable(typeof(Object), "obj");
                 var pStr = Expression.Variable(typeof(string), "str");
                 var pList = Expression.Variable(typeof(LogoList), "list");

@@ -46,7 +46,7 @@ namespace Logos {
                     ConstName = true;
                     NameHash = (arg.ConstValue as string).ToLower().GetHashCode();
                     NameExpr = null;
-                    expression = Expression.Call(wExpr, LogoExpression.Workspace.m_HasVariable_int, Expression.Constant(NameHash));
+                    expression = Expression.Call(wExpr, Workspace.m_HasVariable_int, Expression.Constant(NameHash));
                 }
                 else {
                     ConstName = false;
@@ -60,7 +60,7 @@ namespace Logos {
         }
 
         public FunctionTask ConvertToMemberCall() {
-            Func<LogoExpression.Workspace, object[], object> tmpHasVariable = null;
+            Func<Workspace, object[], object> tmpHasVariable = null;
             if (ConstName) {
                 tmpHasVariable = new Func<Workspace, object[], object>((w, args) => w.HasVariable(NameHash));
                 expression = Expression.Constant(null, typeof(object[]));

@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Globalization;
 using System.Reflection;
-using Logos.Utility;
 using Logos.Functions;
 
 namespace Logos
@@ -86,7 +85,8 @@ namespace Logos
             ListView = 18,
             Image = 19,
             Sound = 20,
-            Newline = 21
+            Newline = 21,
+            None = Null, Empty = Null, Void = Null, Unknown = Null
         }
 
         public enum UiClass : byte

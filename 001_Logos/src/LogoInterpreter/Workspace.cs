@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
-using Logos.Utility;
 using Logos.Variables;
 
 namespace Logos

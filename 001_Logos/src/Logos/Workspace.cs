@@ -7,7 +7,6 @@ using System.Reflection.Emit;
 using System.Linq;
 using System.Threading;
 using M = System.Math;
-using Resources = Logos.Properties.Resources;
 using RT = System.Runtime.InteropServices;
 using IO = System.IO;
 using System.Collections.Concurrent;
@@ -51,6 +50,7 @@ namespace Logos
         static readonly ConcurrentDictionary<int, Variable> systemVariables = new ConcurrentDictionary<int, Variable>(4 * Environment.ProcessorCount, 32);
         static readonly ConcurrentDictionary<int, Variable> sharedVariables = new ConcurrentDictionary<int, Variable>();
         bool destroyRequested = false;
+        public bool DestroyRequested { get { return destroyRequested; } }
         object fnOutput = null;
         VTable virtualFunctions = null;
 
@@ -258,11 +258,11 @@ namespace Logos
             {
                 if (Configuration.HasValue("CurrentDir"))
                 {
-                    return ((string)Configuration.GetValue("CurrentDir")) + '\\' + filename;
+                    return ((string)Configuration.GetValue("CurrentDir")) + IO.Path.DirectorySeparatorChar + filename;
                 }
                 else
                 {
-                    return Environment.CurrentDirectory + '\\' + filename;
+                    return Environment.CurrentDirectory + IO.Path.DirectorySeparatorChar + filename;
                 }
             }
             else
@@ -329,7 +329,7 @@ namespace Logos
                         case "AntiAliasing":
                             bval = (bool)sv.E.Value;
                             poolConfig.InternalSet("antialiasing", (object)bval);
-                            OnGuiWorldChange(sv.Setter, bval, WorldParameter.Aliasing);
+                            OnGuiWorldChange(sv.Setter, bval, WorldParameter.Antialiasing);
                             break;
 
                         case "GrfxScaleX":
@@ -346,7 +346,7 @@ namespace Logos
                             }
                             if (scaleFlag)
                             {
-                                OnGuiWorldChange(sv.Setter, x, y, WorldParameter.Scale);
+                                OnGuiWorldChange(sv.Setter, x, y, WorldParameter.ScaleXY);
                             }
                             else
                             {
@@ -367,7 +367,7 @@ namespace Logos
                             }
                             if (scaleFlag)
                             {
-                                OnGuiWorldChange(sv.Setter, x, y, WorldParameter.Scale);
+                                OnGuiWorldChange(sv.Setter, x, y, WorldParameter.ScaleXY);
                             }
                             else
                             {
@@ -388,7 +388,7 @@ namespace Logos
                             }
                             if (scaleFlag)
                             {
-                                OnGuiWorldChange(sv.Setter, x, y, WorldParameter.Center);
+                                OnGuiWorldChange(sv.Setter, x, y, WorldParameter.CenterXY);
                             }
                             else
                             {
@@ -409,7 +409,7 @@ namespace Logos
                             }
                             if (scaleFlag)
                             {
-                                OnGuiWorldChange(sv.Setter, x, y, WorldParameter.Center);
+                                OnGuiWorldChange(sv.Setter, x, y, WorldParameter.CenterXY);
                             }
                             else
                             {

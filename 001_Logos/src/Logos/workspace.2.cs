@@ -1,13 +1,5 @@
 using System;
 using System.IO;
-using Logos.Memory;
-using Logos.Processing;
-using Logos.Interpreter;
-using Logos.Computing;
-using Logos.Graphics;
-using Logos.Components;
-using Logos.Utility;
-using Logos.Methods;
 using Number = System.Double;
 
 namespace Logos

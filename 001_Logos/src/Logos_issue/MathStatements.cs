@@ -193,7 +193,7 @@ namespace Logos
                                 IsCorrect = false;
                                 return;
                             }
-                            ConstValue += x;
+                            ConstValue = (double)ConstValue + x;
                             expression = Expression.Constant(ConstValue);
                         }
                         else

@@ -127,7 +127,7 @@ namespace Logos
                     RunType = ReturnType.String;
                     switch (scan.Buffer.Class)
                     {
-                        case Token.TClass.Raw:
+                        case Token.TClass.String:
                             ConstValue = FirstToken.Code;
                             scan.FlushBuffer();
                             break;
@@ -276,7 +276,7 @@ namespace Logos
                         Class = UiClass.String;
                         RunType = ReturnType.String;
                         Token nextTok = mainInputScan.BufferFront();
-                        if (nextTok.Class == Token.TClass.Raw)
+                        if (nextTok.Class == Token.TClass.String)
                         {
                             LastToken = nextTok;
                             ConstValue = nextTok.Code;

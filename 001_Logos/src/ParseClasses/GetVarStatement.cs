@@ -4,7 +4,6 @@ using System.Reflection.Emit;
 using Logos.Expressions;
 using Logos.Functions;
 using Logos.Variables;
-using Logos.Utility;
 using System.Linq.Expressions;
 
 namespace Logos
@@ -78,7 +77,7 @@ namespace Logos
                 mainInputScan.BufferFront();
                 switch (mainInputScan.Buffer.Class)
                 {
-                    case Token.TClass.Raw:
+                    case Token.TClass.String:
                         LastToken = mainInputScan.FlushBuffer();
                         VarName = LastToken.CodeLower;
                         Name = ':' + LastToken.Code;

@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using System.Threading;
 using Logos.Expressions;
 using Logos.Functions;
-using Logos.Utility;
 
 namespace Logos
 {

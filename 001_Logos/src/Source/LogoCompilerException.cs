@@ -18,5 +18,6 @@ namespace Logos
             this.Error = msg;
             this.Code = c;
         }
+        public LogoCompilerException(string msg) : this(msg, string.Empty) { }
     } // ENDE LogoCompilerMessage
 } // ENDE NAMESPACE

@@ -56,4 +56,16 @@ namespace Logos
             = typeof(LogoRunException).GetConstructor(new Type[] { typeof(Token), typeof(Token), typeof(string), typeof(Exception) }); // lexeme und msg
 
     } // ENDE RuntimeMessage
+
+    // ein Systemwert wurde beim Setzen begrenzt, Value ist der begrenzte Wert
+    public sealed class ValueLimitedException : Exception {
+
+        public string Name  { get; private set; }
+        public object Value { get; private set; }
+
+        public ValueLimitedException(string name, object value) : base(name) {
+            this.Name  = name;
+            this.Value = value;
+        }
+    }
 } // ENDE Namespace

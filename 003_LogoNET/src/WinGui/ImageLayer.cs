@@ -1090,7 +1090,7 @@ namespace WinLogoGui
 
         protected override void MoveToAction(Vector3 nextPos, MoveTurnList posList)
         {
-            lock (posList) posList.State = ListState.AggregatedOps;
+            lock (posList) posList.State = ListState.Closed;
             if (posList.IsMultiOp)
             {
                 DrawMultipleSegments(posList);
@@ -1226,36 +1226,36 @@ namespace WinLogoGui
         public static void ChangeWorldS(object sender, GrfxWorldEventArgs e)
         {
             lock (foreImage) {
-                if (e.Parameter == WorldParameter.RefreshScreen) {
+                if (e.Parameter == WorldParameter.Refresh) {
                     refreshEnabled = e.State;
                     if (imageRenderRequest < RenderRequestMode.HSW) {
                         if (refreshEnabled) imageRenderRequest = RenderRequestMode.HSW;
                         else imageRenderRequest = RenderRequestMode.None;
                     }
-                } else if (e.Parameter == WorldParameter.ImageAntialiasing) {
+                } else if (e.Parameter == WorldParameter.Antialiasing) {
                     if (e.State) foreGrfx.SmoothingMode = SmoothingMode.AntiAlias;
                     else foreGrfx.SmoothingMode = SmoothingMode.None;
                 }
                 else {
                     switch (e.Parameter)
                     {
-                        case WorldParameter.XScale:
+                        case WorldParameter.ScaleX:
                             XScale = (float)e.Value;
                             break;
-                        case WorldParameter.YScale:
+                        case WorldParameter.ScaleY:
                             YScale = (float)e.Value;
                             break;
-                        case WorldParameter.XYScale: 
+                        case WorldParameter.ScaleXY: 
                             XScale = (float)e.Value;
                             YScale = (float)e.SecondValue;
                             break;
-                        case WorldParameter.XCenter:
+                        case WorldParameter.CenterX:
                             XCenter = (float)e.Value;
                             break;
-                        case WorldParameter.YCenter:
+                        case WorldParameter.CenterY:
                             YCenter = (float)e.Value;
                             break;
-                        case WorldParameter.XYCenter:
+                        case WorldParameter.CenterXY:
                             XCenter = (float)e.Value;
                             YCenter = (float)e.SecondValue;
                             break;

@@ -2,8 +2,6 @@ using System;
 using System.Reflection;
 using System.Linq.Expressions;
 using Expr = System.Linq.Expressions.Expression;
-using Logos.Utility;
-using Logos.Drawing;
 using Logos.Functions;
 using Logos.Expressions;
 
@@ -32,7 +30,7 @@ namespace Logos
             {
                 if (scan.Buffer != null && scan.Buffer.IsCorrect)
                 {
-                    scan.Buffer.Error = Logos.Utility.ParserMessages.ParserStopped;
+                    scan.Buffer.Error = ParserMessages.ParserStopped;
                 }
                 return null;
             }
@@ -46,7 +44,7 @@ namespace Logos
             {
                 if (scan.Buffer != null && scan.Buffer.IsCorrect)
                 {
-                    scan.Buffer.Error = Logos.Utility.ParserMessages.ParserStopped;
+                    scan.Buffer.Error = ParserMessages.ParserStopped;
                 }
                 return null;
             }
@@ -268,7 +266,7 @@ namespace Logos
             {
                 if (scan.Buffer != null && scan.Buffer.IsCorrect)
                 {
-                    scan.Buffer.Error = Logos.Utility.ParserMessages.ParserStopped;
+                    scan.Buffer.Error = ParserMessages.ParserStopped;
                 }
                 return null;
             }
@@ -366,7 +364,7 @@ namespace Logos
             {
                 if (scan.Buffer != null && scan.Buffer.IsCorrect)
                 {
-                    scan.Buffer.Error = Logos.Utility.ParserMessages.ParserStopped;
+                    scan.Buffer.Error = ParserMessages.ParserStopped;
                 }
                 return null;
             }
@@ -589,7 +587,7 @@ namespace Logos
             {
                 if (scan.Buffer != null && scan.Buffer.IsCorrect)
                 {
-                    scan.Buffer.Error = Logos.Utility.ParserMessages.ParserStopped;
+                    scan.Buffer.Error = ParserMessages.ParserStopped;
                 }
                 return null;
             }

@@ -2,10 +2,8 @@ using System;
 using System.Linq.Expressions;
 using System.Reflection;
 
-using Commons.Physics;
 
 using Logos.Expressions;
-using Logos.Utility;
 
 
 

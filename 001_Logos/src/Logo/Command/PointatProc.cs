@@ -3,10 +3,8 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading;
 
-using Commons.Physics;
 
 using Logos.Expressions;
-using Logos.Utility;
 
 
 namespace Logos

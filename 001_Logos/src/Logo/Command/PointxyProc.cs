@@ -2,10 +2,8 @@ using System;
 using System.Linq.Expressions;
 using System.Threading;
 
-using Commons.Physics;
 
 using Logos.Expressions;
-using Logos.Utility;
 
 
 namespace Logos

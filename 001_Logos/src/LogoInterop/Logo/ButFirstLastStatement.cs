@@ -4,7 +4,6 @@ using System.Text;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Reflection;
-using Logos.Utility;
 using Logos.Variables;
 
 namespace Logos
@@ -85,7 +84,7 @@ namespace Logos
             Name = FirstToken.CodeLower;
             if (FirstToken.Hash == hash || FirstToken.Hash == altHash)
             {
-                LogoExpression arg = ParseArgExpression(mainInputScan, this, wExpr, false, default(CancellationToken), LogoExpression.FnCallMode.Call, "arg");
+                LogoExpression arg = ParseArgExpression(mainInputScan, this, wExpr, false, default(CancellationToken), FnCallMode.Call, "arg");
 
                 if (arg == null)
                 {

@@ -23,6 +23,6 @@ namespace Logos
     }
     public enum WallMode : byte { Window, Wrap, Fence, Bounce }
     public enum ListState { Ready, Open, Closed }
-    public enum RenderRequestMode : byte { None, CanWait, Immediate, OverrideSetup }
+    public enum RenderRequestMode : byte { None, CanWait, Immediate, OverrideSetup, BlockOnly = CanWait, PartialRedraw = CanWait, HSW = Immediate, Draw = OverrideSetup, FullRedraw = OverrideSetup }
     public enum PenAction { UpDown = 0, Color, Size };
 }

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 
 using Logos.Expressions;
-using Logos.Utility;
 
 namespace Logos
 {

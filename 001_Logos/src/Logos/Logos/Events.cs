@@ -139,7 +139,7 @@ namespace Logos {
             None = 0x00,
             Shift = 0x01,
             Alt = 0x02,
-            Ctrl = 0x04,
+            Ctrl = 0x04, Control = Ctrl,
         }
 
         /// <summary>

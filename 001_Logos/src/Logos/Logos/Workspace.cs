@@ -14,7 +14,7 @@ namespace Logos
         // wall collision event triggers
         public void OnWallCollision(Wall.Side at, double drest, Vector3 vdir)
         {
-            var ev = mq;
+            var ev = wallCollision;
             if (ev != null)
                 ev(this, new WallCollisionEventArgs(walls[(int)at], drest, vdir));
             else if (turtleMoveMode == WallMode.Bounce)
@@ -31,23 +31,23 @@ namespace Logos
             add
             {
                 TurtleInteractionEventHandler initialHandler, currentHandler;
-                initialHandler = mr;
+                initialHandler = turtleInteraction;
                 do
                 {
                     currentHandler = initialHandler;
                     TurtleInteractionEventHandler val = (TurtleInteractionEventHandler)System.Delegate.Combine(currentHandler, value);
-                    initialHandler = System.Threading.Interlocked.CompareExchange<TurtleInteractionEventHandler>(ref mr, val, currentHandler);
+                    initialHandler = System.Threading.Interlocked.CompareExchange<TurtleInteractionEventHandler>(ref turtleInteraction, val, currentHandler);
                 } while (initialHandler != currentHandler);
             }
             remove
             {
                 TurtleInteractionEventHandler initialHandler, currentHandler;
-                initialHandler = mr;
+                initialHandler = turtleInteraction;
                 do
                 {
                     currentHandler = initialHandler;
                     TurtleInteractionEventHandler val = (TurtleInteractionEventHandler)System.Delegate.Remove(currentHandler, value);
-                    initialHandler = System.Threading.Interlocked.CompareExchange<TurtleInteractionEventHandler>(ref mr, val, currentHandler);
+                    initialHandler = System.Threading.Interlocked.CompareExchange<TurtleInteractionEventHandler>(ref turtleInteraction, val, currentHandler);
                 } while (initialHandler != currentHandler);
             }
         }
@@ -55,7 +55,7 @@ namespace Logos
         // interactions coordinated with the collisions
         public void OnTurtleInteraction(TurtleInteractionEventArgs e)
         {
-            var ev = mr;
+            var ev = turtleInteraction;
             if (ev != null)
                 ev(this, e);
         }
@@ -66,23 +66,23 @@ namespace Logos
             add
             {
                 TurtleCollisionEventHandler initialHandler, currentHandler;
-                initialHandler = ms;
+                initialHandler = turtleCollision;
                 do
                 {
                     currentHandler = initialHandler;
                     TurtleCollisionEventHandler val = (TurtleCollisionEventHandler)System.Delegate.Combine(currentHandler, value);
-                    initialHandler = System.Threading.Interlocked.CompareExchange<TurtleCollisionEventHandler>(ref ms, val, currentHandler);
+                    initialHandler = System.Threading.Interlocked.CompareExchange<TurtleCollisionEventHandler>(ref turtleCollision, val, currentHandler);
                 } while (initialHandler != currentHandler);
             }
             remove
             {
                 TurtleCollisionEventHandler initialHandler, currentHandler;
-                initialHandler = ms;
+                initialHandler = turtleCollision;
                 do
                 {
                     currentHandler = initialHandler;
                     TurtleCollisionEventHandler val = (TurtleCollisionEventHandler)System.Delegate.Remove(currentHandler, value);
-                    initialHandler = System.Threading.Interlocked.CompareExchange<TurtleCollisionEventHandler>(ref ms, val, currentHandler);
+                    initialHandler = System.Threading.Interlocked.CompareExchange<TurtleCollisionEventHandler>(ref turtleCollision, val, currentHandler);
                 } while (initialHandler != currentHandler);
             }
         }
@@ -95,7 +95,7 @@ namespace Logos
             double weight = 1.0;
 
             // send off to block with appropriate rules
-            var ev = ms;
+            var ev = turtleCollision;
             if (ev != null)
                 weight = ev(this, new TurtleCollisionEventArgs(other, vdir, tdist));
 
@@ -229,7 +229,7 @@ namespace Logos
             // mode processor //
 
 
-            if (turtleMoveMode == WallMode.Erase)
+            if (turtleMoveMode == WallMode.Window)
             {
                 lock (turtlePos.Obj)
                 {

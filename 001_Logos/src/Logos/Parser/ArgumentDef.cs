@@ -18,7 +18,7 @@ namespace Logos
 
         public ArgumentDef(
             string name
-            , ArgumentType c
+            , ArgumentType c = ArgumentType.Required
             , TokenQueue expr = null
             , LogoExpression parent = null)
             : base(name)

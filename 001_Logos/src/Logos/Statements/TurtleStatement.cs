@@ -44,13 +44,13 @@ namespace Logos
 
                 mainInputScan.BufferFront();
 
-                if (mainInputScan.Buffer.Class == TokenClass.BarQuotedString)
+                if (mainInputScan.Buffer.Class == Token.TClass.String)
                 {
                     LastToken = mainInputScan.FlushBuffer();
                     turtleName = LastToken.CodeLower;
                     Name = '#' + LastToken.Code;
                 }
-                else if (mainInputScan.Buffer.Class == TokenClass.Literal)
+                else if (mainInputScan.Buffer.Class == Token.TClass.BarString)
                 {
                     var s = CombineBarTokens(out last);
                     turtleName = s[0].ToLower();  Name = '#' + s[1];  LastToken = last;

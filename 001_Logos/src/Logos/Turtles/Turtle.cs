@@ -1,4 +1,4 @@
 namespace Logos
 {
-    public enum BkgMode { Color, Image, Fx }
+    public enum BkgMode { Color, Image, Fx, ColorBkg = Color, ImageBkg = Image }
 }

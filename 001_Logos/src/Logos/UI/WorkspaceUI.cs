@@ -4,4 +4,13 @@ namespace Logos
     {
         void SetRange(double min, double max, double step = 0d);
     }
+    public interface ILogoUiButton : ILogoUiControl
+    {
+    }
+    public interface ILogoUiTxtBox : ILogoUiControl
+    {
+    }
+    public interface ILogoUiLabel : ILogoUiControl
+    {
+    }
 }

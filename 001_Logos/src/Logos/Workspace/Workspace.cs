@@ -11,27 +11,27 @@ namespace Logos
 			switch (e.Name)
 			{
 				case "scale_x":
-					Workspace.OnGuiWorldChange(sender, (double)e.Value, WorldParameter.ScalingX);
+					Workspace.OnGuiWorldChange(sender, (double)e.Value, WorldParameter.ScaleX);
 					break;
 
 				case "scale_y":
-					Workspace.OnGuiWorldChange(sender, (double)e.Value, WorldParameter.ScalingY);
+					Workspace.OnGuiWorldChange(sender, (double)e.Value, WorldParameter.ScaleY);
 					break;
 
 				case "center_x":
-					Workspace.OnGuiWorldChange(sender, (double)e.Value, WorldParameter.CenteringX);
+					Workspace.OnGuiWorldChange(sender, (double)e.Value, WorldParameter.CenterX);
 					break;
 
 				case "center_y":
-					Workspace.OnGuiWorldChange(sender, (double)e.Value, WorldParameter.CenteringY);
+					Workspace.OnGuiWorldChange(sender, (double)e.Value, WorldParameter.CenterY);
 					break;
 
 				case "refresh":
-					Workspace.OnGuiWorldChange(sender, (bool)e.Value, WorldParameter.RefreshView);
+					Workspace.OnGuiWorldChange(sender, (bool)e.Value, WorldParameter.Refresh);
 					break;
 
 				case "antialiasing":
-					Workspace.OnGuiWorldChange(sender, (bool)e.Value, WorldParameter.AntiAliasing);
+					Workspace.OnGuiWorldChange(sender, (bool)e.Value, WorldParameter.Antialiasing);
 					break;
 			}
 		}

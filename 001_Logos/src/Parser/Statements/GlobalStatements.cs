@@ -3,10 +3,7 @@ using System.Linq.Expressions;
 using System.Collections.Generic;
 using System.Threading;
 using Logos.Expressions;
-using Logos.Utility;
 using Logos.Functions;
-using Logos.Functions.WorkSpaceFuncs;
-using Logos.Functions.Messaging;
 
 namespace Logos
 {

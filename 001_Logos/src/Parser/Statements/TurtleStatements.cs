@@ -2,13 +2,7 @@ using System;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Diagnostics.CodeAnalysis;
-using Logos.Utility;
 using Logos.Functions;
-using Logos.Functions.FileFuncs;
-using Logos.Functions.WorkSpaceFuncs;
-using Logos.Functions.TurtleFuncs;
-using Logos.Functions.TurtleSettings;
-using Logos.Functions.Messaging;
 using Logos.Expressions;
 
 namespace Logos

@@ -1,6 +1,5 @@
 using System;
 using System.Linq.Expressions;
-using Logos.Utility;
 using Logos.Expressions;
 
 namespace Logos
@@ -101,7 +100,7 @@ namespace Logos
               IsCorrect = false;
               return;
             }
-            ConstValue *= drrArg;
+            ConstValue = (double)ConstValue * drrArg;
             expression = Expression.Constant(ConstValue, typeof(double));
           } else {
             expression = Expression.Multiply(expression,

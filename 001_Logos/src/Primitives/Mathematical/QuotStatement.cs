@@ -1,6 +1,5 @@
 using System;
 using System.Linq.Expressions;
-using Logos.Utility;
 using Logos.Expressions;
 
 namespace Logos

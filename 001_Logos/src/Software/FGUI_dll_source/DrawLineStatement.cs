@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Reflection;
-using Logos.Utility;
 using Logos.Expressions;
 
 namespace Logos
@@ -51,7 +50,7 @@ namespace Logos
 
             var arg1 = ParseArgExpression(
                 mainInputScan, this,
-                wExpr, false, new CancellationToken(), LogoExpression.FnCallMode.Call, "arg");
+                wExpr, false, new CancellationToken(), FnCallMode.Call, "arg");
 
             if (arg1 == null)
             {
@@ -91,7 +90,7 @@ namespace Logos
             {
                 var arg2 = ParseArgExpression(
                     mainInputScan, this,
-                    wExpr, false, new CancellationToken(), LogoExpression.FnCallMode.Call, "arg");
+                    wExpr, false, new CancellationToken(), FnCallMode.Call, "arg");
                 if (arg2 == null)
                 {
                     Error = ParserMessages.ExprFormat;

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using System.Linq.Expressions;
 using System.Threading;
-using Logos.Utility;
 using Logos.Expressions;
 using Logos.Variables;
 
@@ -123,7 +122,7 @@ public sealed class MoveStatement : LogoExpression, IMemberActionCall
             {
                 var arg = ParseArgExpression(
                     mainInputScan, this,
-                    wExpr, false, new CancellationToken(), LogoExpression.FnCallMode.Call, "arg");
+                    wExpr, false, new CancellationToken(), FnCallMode.Call, "arg");
 
                 if (arg == null)
                 {

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using System.Linq.Expressions;
 using System.Threading;
-using Logos.Utility;
 using Logos.Expressions;
 using Logos.Variables;
 
@@ -93,7 +92,7 @@ public sealed class TurnStatement: LogoExpression, IMemberActionCall
             {
                 var arg = ParseArgExpression(
                     mainInputScan, this,
-                    wExpr, false, new CancellationToken(), LogoExpression.FnCallMode.Call, "arg");
+                    wExpr, false, new CancellationToken(), FnCallMode.Call, "arg");
 
                 if (arg == null)
                 {

@@ -308,7 +308,7 @@ namespace Logos
             string LogoMXPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             try
             {
-                Includes = Directory.GetDirectories(LogoMXPath + '\\' + "include");
+                Includes = Directory.GetDirectories(LogoMXPath + Path.DirectorySeparatorChar + "include");
             }
             catch
             {

@@ -19,25 +19,25 @@ namespace Logos
         {
             add
             {
-                SignalEventHandler handler = mj;
+                SignalEventHandler handler = signalHandler;
                 SignalEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     SignalEventHandler value2 = (SignalEventHandler)Delegate.Combine((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<SignalEventHandler>(ref mj, value2, assumed);
+                    handler = Interlocked.CompareExchange<SignalEventHandler>(ref signalHandler, value2, assumed);
                 }
                 while (handler != assumed);
             }
             remove
             {
-                SignalEventHandler handler = mj;
+                SignalEventHandler handler = signalHandler;
                 SignalEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     SignalEventHandler value2 = (SignalEventHandler)Delegate.Remove((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<SignalEventHandler>(ref mj, value2, assumed);
+                    handler = Interlocked.CompareExchange<SignalEventHandler>(ref signalHandler, value2, assumed);
                 }
                 while (handler != assumed);
             }
@@ -82,7 +82,7 @@ namespace Logos
             {
                 Monitor.Enter(lockObj, ref lockTaken);
 
-                if (mj != null)
+                if (signalHandler != null)
                 {
                     Workspace.Turtle_Signal -= new SignalEventHandler(t.ProcessSignal);
                     signaledTurtles.Remove(t);
@@ -129,8 +129,8 @@ namespace Logos
             {
                 Monitor.Enter(lockObj2, ref lockTaken2);
 
-                if (mj != null)
-                    mj(this, new SignalEventArgs(hash, name, data, Parent.Ctrl, null));
+                if (signalHandler != null)
+                    signalHandler(this, new SignalEventArgs(hash, name, data, Parent.Ctrl, null));
             }
             finally
             {
@@ -177,11 +177,11 @@ namespace Logos
             {
                 Monitor.Enter(lockObj2, ref lockTaken2);
 
-                if (mj != null)
+                if (signalHandler != null)
                 {
                     // invoke all subscribers and wait for all subscribers.
                     otasks = new SignalTaskList(signaledTurtles.Count);
-                    mj(this, new SignalEventArgs(hash, name, data, Parent.Ctrl, otasks));
+                    signalHandler(this, new SignalEventArgs(hash, name, data, Parent.Ctrl, otasks));
                 }
             }
             finally
@@ -391,25 +391,25 @@ namespace Logos
         {
             add
             {
-                TextOutputEventHandler handler = mk;
+                TextOutputEventHandler handler = textOutputPrimary;
                 TextOutputEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     TextOutputEventHandler value2 = (TextOutputEventHandler)Delegate.Combine((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<TextOutputEventHandler>(ref mk, value2, assumed);
+                    handler = Interlocked.CompareExchange<TextOutputEventHandler>(ref textOutputPrimary, value2, assumed);
                 }
                 while (handler != assumed);
             }
             remove
             {
-                TextOutputEventHandler handler = mk;
+                TextOutputEventHandler handler = textOutputPrimary;
                 TextOutputEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     TextOutputEventHandler value2 = (TextOutputEventHandler)Delegate.Remove((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<TextOutputEventHandler>(ref mk, value2, assumed);
+                    handler = Interlocked.CompareExchange<TextOutputEventHandler>(ref textOutputPrimary, value2, assumed);
                 }
                 while (handler != assumed);
             }
@@ -421,8 +421,8 @@ namespace Logos
         /// <param name="msg">The text to be output.</param>
         public void OnTextOutput(string msg)
         {
-            if (mk != null)
-                mk(this, new TextOutputEventArgs(msg));
+            if (textOutputPrimary != null)
+                textOutputPrimary(this, new TextOutputEventArgs(msg));
         }
 
         /// <summary>
@@ -432,25 +432,25 @@ namespace Logos
         {
             add
             {
-                TextOutputEventHandler handler = ml;
+                TextOutputEventHandler handler = textOutputSecondary;
                 TextOutputEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     TextOutputEventHandler value2 = (TextOutputEventHandler)Delegate.Combine((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<TextOutputEventHandler>(ref ml, value2, assumed);
+                    handler = Interlocked.CompareExchange<TextOutputEventHandler>(ref textOutputSecondary, value2, assumed);
                 }
                 while (handler != assumed);
             }
             remove
             {
-                TextOutputEventHandler handler = ml;
+                TextOutputEventHandler handler = textOutputSecondary;
                 TextOutputEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     TextOutputEventHandler value2 = (TextOutputEventHandler)Delegate.Remove((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<TextOutputEventHandler>(ref ml, value2, assumed);
+                    handler = Interlocked.CompareExchange<TextOutputEventHandler>(ref textOutputSecondary, value2, assumed);
                 }
                 while (handler != assumed);
             }
@@ -462,8 +462,8 @@ namespace Logos
         /// <param name="msg">The text to be output.</param>
         public void OnErrOutput(string msg)
         {
-            if (ml != null)
-                ml(this, new TextOutputEventArgs(msg));
+            if (textOutputSecondary != null)
+                textOutputSecondary(this, new TextOutputEventArgs(msg));
         }
 
         /// <summary>
@@ -473,25 +473,25 @@ namespace Logos
         {
             add
             {
-                GrfxOutputEventHandler handler = mm;
+                GrfxOutputEventHandler handler = grfxOutputShared;
                 GrfxOutputEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     GrfxOutputEventHandler value2 = (GrfxOutputEventHandler)Delegate.Combine((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<GrfxOutputEventHandler>(ref mm, value2, assumed);
+                    handler = Interlocked.CompareExchange<GrfxOutputEventHandler>(ref grfxOutputShared, value2, assumed);
                 }
                 while (handler != assumed);
             }
             remove
             {
-                GrfxOutputEventHandler handler = mm;
+                GrfxOutputEventHandler handler = grfxOutputShared;
                 GrfxOutputEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     GrfxOutputEventHandler value2 = (GrfxOutputEventHandler)Delegate.Remove((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<GrfxOutputEventHandler>(ref mm, value2, assumed);
+                    handler = Interlocked.CompareExchange<GrfxOutputEventHandler>(ref grfxOutputShared, value2, assumed);
                 }
                 while (handler != assumed);
             }
@@ -504,25 +504,25 @@ namespace Logos
         {
             add
             {
-                GrfxOutputEventHandler handler = mn;
+                GrfxOutputEventHandler handler = grfxOutputLocal;
                 GrfxOutputEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     GrfxOutputEventHandler value2 = (GrfxOutputEventHandler)Delegate.Combine((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<GrfxOutputEventHandler>(ref mn, value2, assumed);
+                    handler = Interlocked.CompareExchange<GrfxOutputEventHandler>(ref grfxOutputLocal, value2, assumed);
                 }
                 while (handler != assumed);
             }
             remove
             {
-                GrfxOutputEventHandler handler = mn;
+                GrfxOutputEventHandler handler = grfxOutputLocal;
                 GrfxOutputEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     GrfxOutputEventHandler value2 = (GrfxOutputEventHandler)Delegate.Remove((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<GrfxOutputEventHandler>(ref mn, value2, assumed);
+                    handler = Interlocked.CompareExchange<GrfxOutputEventHandler>(ref grfxOutputLocal, value2, assumed);
                 }
                 while (handler != assumed);
             }
@@ -534,8 +534,8 @@ namespace Logos
         /// <param name="op"></param>
         public void OnGrfxOutput(GrfxOperation op)
         {
-            if (mn != null)
-                mn(this, new GrfxOutputEventArgs(op));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxOutputEventArgs(op));
         }
 
         /// <summary>
@@ -545,9 +545,9 @@ namespace Logos
         /// <param name="op"></param>
         public void OnGrfxMoveTurn(GrfxOperation op)
         {
-            if (mn != null)
+            if (grfxOutputLocal != null)
             {
-                mn(this, new GrfxMoveTurnEventArgs(new Vector3(turtlePos), new Vector3(turtleDir), turtleVisible, op));
+                grfxOutputLocal(this, new GrfxMoveTurnEventArgs(new Vector3(turtlePos), new Vector3(turtleDir), turtleVisible, op));
             }
         }
 
@@ -559,8 +559,8 @@ namespace Logos
         /// <param name="y"></param>
         public void OnGrfxSetPoint(LogoColor c, double x, double y, bool blend = false)
         {
-            if (mn != null)
-                mn(this, new GrfxPointEventArgs(c, x, y, blend));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxPointEventArgs(c, x, y, blend));
         }
 
         /// <summary>
@@ -571,8 +571,8 @@ namespace Logos
         /// <param name="y"></param>
         public void OnGrfxSetPoint(LogoColor c, double x, double y, double z, bool blend = false)
         {
-            if (mn != null)
-                mn(this, new GrfxPointEventArgs(c, x, y, z, blend));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxPointEventArgs(c, x, y, z, blend));
         }
 
         /// <summary>
@@ -584,8 +584,8 @@ namespace Logos
         /// <param name="y"></param>
         public void OnGrfxStampImage(LogoImage img, double alpha, double x, double y)
         {
-            if (mn != null)
-                mn(this, new GrfxImageEventArgs(img, alpha, x, y));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxImageEventArgs(img, alpha, x, y));
         }
 
         /// <summary>
@@ -597,8 +597,8 @@ namespace Logos
         /// <param name="y"></param>
         public void OnGrfxStampImage(LogoImage img, double alpha, double x, double y, double z)
         {
-            if (mn != null)
-                mn(this, new GrfxImageEventArgs(img, alpha, x, y, z));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxImageEventArgs(img, alpha, x, y, z));
         }
 
         /// <summary>
@@ -611,8 +611,8 @@ namespace Logos
         /// <param name="m">The drawing mode: Static, Image or Step.</param>
         public void OnGrfxRenderFn(Function f, double alpha, Vector2 p0, Vector2 p1, GrfxRenderEventArgs.Mode m)
         {
-            if (mn != null)
-                mn(this, new GrfxRenderEventArgs(f, alpha, p0, p1, m));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxRenderEventArgs(f, alpha, p0, p1, m));
         }
 
         /// <summary>
@@ -625,8 +625,8 @@ namespace Logos
         public void OnGrfxTurtleImage(LogoImage headingImg, LogoImage currentImg, int nHeadings)
         {
             TurtleImgName = "user";
-            if (mn != null)
-                mn(this, new GrfxTurtleImageEventArgs(headingImg, currentImg, nHeadings));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxTurtleImageEventArgs(headingImg, currentImg, nHeadings));
         }
 
         /// <summary>
@@ -636,8 +636,8 @@ namespace Logos
         public void OnGrfxTurtleImage(string name)
         {
             TurtleImgName = name;
-            if (mn != null)
-                mn(this, new GrfxTurtleImageEventArgs(name));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxTurtleImageEventArgs(name));
         }
 
         /// <summary>
@@ -647,8 +647,8 @@ namespace Logos
         public void OnGrfxTurtleImage(LogoColor c)
         {
             TurtleImgName = "user";
-            if (mn != null)
-                mn(this, new GrfxTurtleImageEventArgs(c));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxTurtleImageEventArgs(c));
         }
 
         /// <summary>
@@ -658,8 +658,8 @@ namespace Logos
         /// </summary>
         public void OnGrfxPenChange(PenAction mode)
         {
-            if (mn != null)
-                mn(this, new GrfxPenEventArgs(mode, turtlePenDown, turtlePenSize, turtlePenColor));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxPenEventArgs(mode, turtlePenDown, turtlePenSize, turtlePenColor));
         }
 
         /// <summary>
@@ -668,8 +668,8 @@ namespace Logos
         /// </summary>
         public void OnGrfxBkgChange(BkgMode mode)
         {
-            if (mn != null)
-                mn(this, new GrfxBkgEventArgs(mode, turtleBkgColor, turtleBkgImage));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxBkgEventArgs(mode, turtleBkgColor, turtleBkgImage));
         }
 
         /// <summary>
@@ -685,8 +685,8 @@ namespace Logos
         public void OnDrawLine(double x0, double y0, double x1, double y1)
         {
             // raise the Grfx event
-            if (mn != null)
-                mn(this, new GrfxLineEventArgs(x0, y0, x1, y1));
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxLineEventArgs(x0, y0, x1, y1));
         }
 
         /// <summary>
@@ -699,8 +699,8 @@ namespace Logos
         /// <param name="radius">The radius of the arc.</param>
         public void OnGrfxArcDraw(ArcMode mode, double angle, double sweep, double radius, Vector3 center)
         {
-            if (mn != null)
-                mn(this, new GrfxArcEventArgs(mode, angle, sweep, radius, center,
+            if (grfxOutputLocal != null)
+                grfxOutputLocal(this, new GrfxArcEventArgs(mode, angle, sweep, radius, center,
                     new Vector3(turtlePos), new Vector3(turtleDir), turtleVisible));
         }
 
@@ -733,8 +733,8 @@ namespace Logos
                 poolConfig.InternalSet(pkey, val);
 
                 e = new GrfxWorldEventArgs(val, p);
-                if (mn != null)
-                    mn(this, e);
+                if (grfxOutputLocal != null)
+                    grfxOutputLocal(this, e);
             }
             finally
             {
@@ -779,8 +779,8 @@ namespace Logos
                 poolConfig.InternalSet(pkey, val);
 
                 e = new GrfxWorldEventArgs(val, p);
-                if (mn != null)
-                    mn(this, e);
+                if (grfxOutputLocal != null)
+                    grfxOutputLocal(this, e);
             }
             finally
             {
@@ -822,8 +822,8 @@ namespace Logos
                 poolConfig.InternalSet(pkey2, val2);
 
                 e = new GrfxWorldEventArgs(val1, val2, p);
-                if (mn != null)
-                    mn(this, e);
+                if (grfxOutputLocal != null)
+                    grfxOutputLocal(this, e);
             }
             finally
             {
@@ -867,8 +867,8 @@ namespace Logos
                 poolConfig.InternalSet(pkey, val);
 
                 e = new GrfxWorldEventArgs(val, p);
-                if (mm != null)
-                    mm(sender, e);
+                if (grfxOutputShared != null)
+                    grfxOutputShared(sender, e);
             }
             finally
             {
@@ -918,8 +918,8 @@ namespace Logos
                 poolConfig.InternalSet(pkey, val);
 
                 e = new GrfxWorldEventArgs(val, p);
-                if (mm != null)
-                    mm(sender, e);
+                if (grfxOutputShared != null)
+                    grfxOutputShared(sender, e);
             }
             finally
             {
@@ -967,8 +967,8 @@ namespace Logos
                 poolConfig.InternalSet(pkey2, val2);
 
                 e = new GrfxWorldEventArgs(val1, val2, p);
-                if (mm != null)
-                    mm(sender, e);
+                if (grfxOutputShared != null)
+                    grfxOutputShared(sender, e);
             }
             finally
             {
@@ -1096,25 +1096,25 @@ namespace Logos
         {
             add
             {
-                WallModeChagedEventHandler handler = mo;
+                WallModeChagedEventHandler handler = wallModeChanged;
                 WallModeChagedEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     WallModeChagedEventHandler value2 = (WallModeChagedEventHandler)Delegate.Combine((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<WallModeChagedEventHandler>(ref mo, value2, assumed);
+                    handler = Interlocked.CompareExchange<WallModeChagedEventHandler>(ref wallModeChanged, value2, assumed);
                 }
                 while (handler != assumed);
             }
             remove
             {
-                WallModeChagedEventHandler handler = mo;
+                WallModeChagedEventHandler handler = wallModeChanged;
                 WallModeChagedEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     WallModeChagedEventHandler value2 = (WallModeChagedEventHandler)Delegate.Remove((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<WallModeChagedEventHandler>(ref mo, value2, assumed);
+                    handler = Interlocked.CompareExchange<WallModeChagedEventHandler>(ref wallModeChanged, value2, assumed);
                 }
                 while (handler != assumed);
             }
@@ -1124,25 +1124,25 @@ namespace Logos
         {
             add
             {
-                BoundsChangedEventHandler handler = mp;
+                BoundsChangedEventHandler handler = boundsChanged;
                 BoundsChangedEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     BoundsChangedEventHandler value2 = (BoundsChangedEventHandler)Delegate.Combine((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<BoundsChangedEventHandler>(ref mp, value2, assumed);
+                    handler = Interlocked.CompareExchange<BoundsChangedEventHandler>(ref boundsChanged, value2, assumed);
                 }
                 while (handler != assumed);
             }
             remove
             {
-                BoundsChangedEventHandler handler = mp;
+                BoundsChangedEventHandler handler = boundsChanged;
                 BoundsChangedEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     BoundsChangedEventHandler value2 = (BoundsChangedEventHandler)Delegate.Remove((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<BoundsChangedEventHandler>(ref mp, value2, assumed);
+                    handler = Interlocked.CompareExchange<BoundsChangedEventHandler>(ref boundsChanged, value2, assumed);
                 }
                 while (handler != assumed);
             }
@@ -1160,8 +1160,8 @@ namespace Logos
                     Monitor.Enter(lockObj, ref lockTaken);
                     poolInfo.InternalSet("wall_mode", value.ToString().ToLower());
                     turtleMoveMode = value;
-                    if (mo != null)
-                        mo(null, new WallModeChagedEventArgs(value));
+                    if (wallModeChanged != null)
+                        wallModeChanged(null, new WallModeChagedEventArgs(value));
                 }
                 finally
                 {
@@ -1202,8 +1202,8 @@ namespace Logos
                 poolInfo.InternalSet("wall_top", walls[2].Pos);
                 poolInfo.InternalSet("wall_bottom", walls[3].Pos);
 
-                if (mp != null)
-                    mp(sender, e);
+                if (boundsChanged != null)
+                    boundsChanged(sender, e);
             }
             finally
             {
@@ -1441,25 +1441,25 @@ namespace Logos
         {
             add
             {
-                WallCollisionEventHandler handler = mq;
+                WallCollisionEventHandler handler = wallCollision;
                 WallCollisionEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     WallCollisionEventHandler value2 = (WallCollisionEventHandler)Delegate.Combine((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<WallCollisionEventHandler>(ref mq, value2, assumed);
+                    handler = Interlocked.CompareExchange<WallCollisionEventHandler>(ref wallCollision, value2, assumed);
                 }
                 while (handler != assumed);
             }
             remove
             {
-                WallCollisionEventHandler handler = mq;
+                WallCollisionEventHandler handler = wallCollision;
                 WallCollisionEventHandler assumed;
                 do
                 {
                     assumed = handler;
                     WallCollisionEventHandler value2 = (WallCollisionEventHandler)Delegate.Remove((Delegate)assumed, (Delegate)value);
-                    handler = Interlocked.CompareExchange<WallCollisionEventHandler>(ref mq, value2, assumed);
+                    handler = Interlocked.CompareExchange<WallCollisionEventHandler>(ref wallCollision, value2, assumed);
                 }
                 while (handler != assumed);
             }

@@ -116,7 +116,7 @@ namespace Logos
                                 return;
                             }
 
-                            ConstValue = ConstValue && b;
+                            ConstValue = (bool)ConstValue && b;
                             expression = Expression.Constant(ConstValue, typeof(bool));
                         }
                         else

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 
-using Logos.Utility;
 using System.Linq.Expressions;
 using System.Reflection;
 

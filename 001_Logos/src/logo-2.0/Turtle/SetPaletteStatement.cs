@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Threading;
 
-using Logos.Utility;
 using System.Linq.Expressions;
 using System.Reflection;
 

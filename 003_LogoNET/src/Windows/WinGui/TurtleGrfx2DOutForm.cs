@@ -179,26 +179,26 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
       bool changed = false;
       switch (e.Parameter)
       {
-      case Logos.WorldParameter.XScale:
+      case Logos.WorldParameter.ScaleX:
          xScale = (float)e.Value;
          xScaleInv = (float)(1.0d / e.Value);
          changed = true;
          break;
-      case Logos.WorldParameter.YScale:
+      case Logos.WorldParameter.ScaleY:
          yScale = (float)e.Value;
          yScaleInv = (float)(1.0d / e.Value);
          changed = true;
          break;
-      case Logos.WorldParameter.Scales:
+      case Logos.WorldParameter.ScaleXY:
          xScale = (float)e.Value;
          yScale = (float)e.SecondValue;
          xScaleInv = (float)(1.0d / e.Value);
          yScaleInv = (float)(1.0d / e.SecondValue);
          changed = true;
          break;
-      case Logos.WorldParameter.XScaleInv:
-      case Logos.WorldParameter.YScaleInv:
-      case Logos.WorldParameter.ScalesInv:
+      case Logos.WorldParameter.CenterX:
+      case Logos.WorldParameter.CenterY:
+      case Logos.WorldParameter.CenterXY:
          changed = true;
          break;
       }
@@ -392,7 +392,7 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
                renderRunning = false;
             }
          }
-      }, 40, 20, cancellationToken: renderCts.Token);
+      }, 40, 20, cancelToken: renderCts.Token);
       loaded = true;
    } // OnCreateControl
 
@@ -1136,7 +1136,7 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
          return;
 
       // Process requests for changes that alter which w exists, or what existing w contains.
-      if (e.IsDoing(Logos.GrfxOperation.Background))
+      if (e.IsDoing(Logos.GrfxOperation.BkgChange))
       {
          if (e is Logos.GrfxBkgEventArgs a)
          {
@@ -1145,16 +1145,16 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
                imageLayer.BkgColor = a.BkgColor;
          }
       }
-      if (e.IsDoing(Logos.GrfxOperation.Clear))
+      if (e.IsDoing(Logos.GrfxOperation.Clean))
          imageLayer.Clear(Logos.RenderRequestMode.BlockOnly);
 
-      if (e.IsDoing(Logos.GrfxOperation.Pen))
+      if (e.IsDoing(Logos.GrfxOperation.PenChange))
       {
          if (e is Logos.GrfxPenEventArgs p)
          {
             switch (p.Mode)
             {
-            case Logos.PenAction.Down:
+            case Logos.PenAction.UpDown:
                imageLayer.PenDown = p.PenDown;
                break;
             case Logos.PenAction.Size:
@@ -1169,16 +1169,16 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
       if (e.IsDoing(Logos.GrfxOperation.Move))
          imageLayer.MoveTo((e as Logos.GrfxMoveTurnEventArgs).NextPos);
 
-      if (e.IsDoing(Logos.GrfxOperation.Heading))
+      if (e.IsDoing(Logos.GrfxOperation.Turn))
          imageLayer.Heading = (e as Logos.GrfxMoveTurnEventArgs).NextHeadingDeg2D;
 
       // Handle lines, points or images as drawn.
-      if (e.IsDoing(Logos.GrfxOperation.Line))
+      if (e.IsDoing(Logos.GrfxOperation.DrawLine))
       {
          if (e is Logos.GrfxLineEventArgs n)
             imageLayer.DrawLine(n.P0.X,n.P0.Y,n.P1.X,n.P1.Y);
       }
-      else if (e.IsDoing(Logos.GrfxOperation.Point))
+      else if (e.IsDoing(Logos.GrfxOperation.DrawPoint))
       {
          if (e is Logos.GrfxPointEventArgs pt)
          {
@@ -1188,7 +1188,7 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
                imageLayer.SetPoint(pt.PointColor,pt.Pos);
          }
       }
-      else if (e.IsDoing(Logos.GrfxOperation.Image))
+      else if (e.IsDoing(Logos.GrfxOperation.DrawImage))
       {
          if (e is Logos.GrfxImageEventArgs img)
          {
@@ -1222,26 +1222,26 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
             }
          }
       }
-      else if (e.IsDoing(Logos.GrfxOperation.Arc))
+      else if (e.IsDoing(Logos.GrfxOperation.DrawArc))
       {
          // Draw an arc - valid for arc mode.
          if (e is Logos.GrfxArcEventArgs a)
          {
             switch (a.Mode)
             {
-            case Logos.ArcMode.Angle:
+            case Logos.ArcMode.Center:
                imageLayer.DrawArc(a.Radius,a.Angle0,a.Sweep);
                break;
             // The turtle has already moved to form the arc.  Now get its turtle image right.
-            case Logos.ArcMode.PlayBack:
-            case Logos.ArcMode.Dynamic:
+            case Logos.ArcMode.Right:
+            case Logos.ArcMode.Left:
                imageLayer.MoveOnArc(((Logos.GrfxMoveTurnEventArgs)a).NextPos,((Logos.GrfxMoveTurnEventArgs)a).NextHeadingDeg2D,
                   a.Center,a.Radius,a.Angle0,a.Sweep);
                break;
             }
          }
       }
-      else if (e.IsDoing(Logos.GrfxOperation.Turtle))
+      else if (e.IsDoing(Logos.GrfxOperation.TurtleImgChange))
       {
          // Turtle image request.
          if (e is Logos.GrfxTurtleImageEventArgs t)
@@ -1251,16 +1251,16 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
             case Logos.GrfxTurtleImageEventArgs.Change.Color:
                imageLayer.SetColorTurtleImage(t.Color);
                break;
-            case Logos.GrfxTurtleImageEventArgs.Change.Predef:
+            case Logos.GrfxTurtleImageEventArgs.Change.ImageName:
                imageLayer.SetPredefTurtleImage(t.Name);
                break;
-            case Logos.GrfxTurtleImageEventArgs.Change.User:
+            case Logos.GrfxTurtleImageEventArgs.Change.ImageBmp:
                imageLayer.SetUserTurtleImage(t.HeadingImage,t.CurrentImage,t.NHeadings);
                break;
             }
          }
       }
-      else if (e.IsDoing(Logos.GrfxOperation.World))
+      else if (e.IsDoing(Logos.GrfxOperation.WorldChange))
       {
          // Graphics scaling parameters for converting logo world coordinates to image coordinates.
          if (e is Logos.GrfxWorldEventArgs a)
@@ -1270,11 +1270,11 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
       }
 
       // Show or hide the turtle image.
-      if (e.IsDoing(Logos.GrfxOperation.PenTurtle))
+      if (e.IsDoing(Logos.GrfxOperation.Visibility))
          imageLayer.TurtleVisible = (e as Logos.GrfxMoveTurnEventArgs).Visible;
 
       // Refresh the image immediately when requested.
-      if (e.IsDoing(Logos.GrfxOperation.Refresh))
+      if (e.IsDoing(Logos.GrfxOperation.RefreshNow))
       {
          imageLayer.RefreshNow();
       }
@@ -1288,7 +1288,7 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
       if (loaded == false)
          return;
       // Graphics scaling parameters for converting logo world coordinates to image coordinates.
-      if (e.IsDoing(Logos.GrfxOperation.World))
+      if (e.IsDoing(Logos.GrfxOperation.WorldChange))
          if (e is Logos.GrfxWorldEventArgs a)
             ImageLayer.ChangeWorldS(sender,a);
    } // ProcessGuiEvent

@@ -277,7 +277,7 @@ namespace WinLogoGui
                 if (this.GetLineFromCharIndex(i) == l)
                 {
                     start = i + token.Col;
-                    if (token.Class == Logos.Token.TClass.ERROR)
+                    if (token.Class == Logos.Token.TClass.Error)
                     {
                         this.Select(start, token.Length);
                         this.SelectionProtected = false;
@@ -348,7 +348,7 @@ namespace WinLogoGui
                 if (this.GetLineFromCharIndex(i) == line)
                 {
                     start = i + le.FirstToken.Col;
-                    if (le.FirstToken.Class == Logos.Token.TClass.ERROR)
+                    if (le.FirstToken.Class == Logos.Token.TClass.Error)
                     {
                         this.Select(start, le.FirstToken.Length);
                         this.SelectionProtected = false;
@@ -404,7 +404,7 @@ namespace WinLogoGui
                     for (idx = this.procDefTokenIdx; idx < this.codeFilter.Count; idx++)
                     {
                         t = this.codeFilter.ElementAt(idx);
-                        if (t.Class == Logos.Token.TClass.KEYWORD)
+                        if (t.Class == Logos.Token.TClass.Identifier)
                         {
                             if (t.CodeLower == Logos.Keywords.TO)
                             {

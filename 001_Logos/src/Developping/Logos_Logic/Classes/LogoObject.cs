@@ -173,7 +173,7 @@ namespace Logos
 
                 // variable arguments are single or optional arguments following required ones
                 // assign the rest of the defined arguments by using data from provided array.
-                if (ad.Class == ArgumentType.Variable || (ad.Class == ArgumentType.Optional && nextArg < numOfArgs))
+                if (ad.Class == ArgumentType.Required || (ad.Class == ArgumentType.Optional && nextArg < numOfArgs))
                 {
                     if (nextArg < maxargs && nextArg < numOfArgs)
                     {

@@ -58,7 +58,7 @@ namespace Logos
             if (this.FirstToken.Hash == GetControlTextStatement.hashGetText)
             {
                 // Read the argument of the function:
-                LogoExpression e = LogoExpression.ParseArgExpression(
+                LogoExpression e = ParseArgExpression(
                     this.mainInputScan,
                     this,
                     wExpr,

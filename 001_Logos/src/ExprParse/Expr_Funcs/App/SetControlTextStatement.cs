@@ -59,7 +59,7 @@ namespace Logos
             if (this.FirstToken.Hash == SetControlTextStatement.hashSetText)
             {
                 // Read the next argument:
-                LogoExpression e = LogoExpression.ParseArgExpression(
+                LogoExpression e = ParseArgExpression(
                     this.mainInputScan,
                     this,
                     wExpr,
@@ -80,7 +80,7 @@ namespace Logos
                 if (!e.IsCorrect || !LogoExpression.IsUiControlValue(e)) { this.IsCorrect = false; return; }
 
                 // Read the text:
-                LogoExpression text = LogoExpression.ParseArgExpression(
+                LogoExpression text = ParseArgExpression(
                     this.mainInputScan,
                     this,
                     wExpr,

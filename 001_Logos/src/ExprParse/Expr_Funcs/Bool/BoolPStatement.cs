@@ -58,7 +58,7 @@ namespace Logos
                 this.FirstToken.Hash == BoolPStatement.hashBoolP1)
             {
                 // Read the argument of the function:
-                LogoExpression e = LogoExpression.ParseArgExpression(
+                LogoExpression e = ParseArgExpression(
                     this.mainInputScan,
                     this,
                     wExpr,

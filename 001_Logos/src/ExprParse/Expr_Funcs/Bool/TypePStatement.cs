@@ -178,7 +178,7 @@ namespace Logos
             if (this.FirstToken.Hash == hash1 || this.FirstToken.Hash == hash2)
             {
                 // Read the next argument:
-                LogoExpression e = LogoExpression.ParseArgExpression(
+                LogoExpression e = ParseArgExpression(
                     this.mainInputScan,
                     this,
                     wExpr,

@@ -59,7 +59,7 @@ namespace Logos
                 this.FirstToken.Hash == NumberPStatement.hashNumberP1)
             {
                 // Read the argument of the function:
-                LogoExpression e = LogoExpression.ParseArgExpression(
+                LogoExpression e = ParseArgExpression(
                     this.mainInputScan,
                     this,
                     wExpr,

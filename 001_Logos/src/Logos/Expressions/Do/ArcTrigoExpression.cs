@@ -1,4 +1,3 @@
-using Logos.Utility;
 using Logos.Expressions;
 using System;
 using System.Linq.Expressions;
@@ -249,7 +248,7 @@ namespace Logos
                             break;
                     }
                     if (mode == Mode.Degree)
-                        ConstValue *= scaleToDeg;
+                        ConstValue = (double)ConstValue * scaleToDeg;
                     expression = Expression.Constant(ConstValue, typeof(double));
                     IsConstant = true;
                 }

@@ -1,4 +1,3 @@
-using Logos.Utility;
 using Logos.Expressions;
 using System;
 using System.Linq.Expressions;

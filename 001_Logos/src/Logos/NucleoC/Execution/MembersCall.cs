@@ -13,4 +13,7 @@ namespace Logos
     {
         FunctionTask ConvertToMemberCall();
     }
+    public interface IMemberCall
+    {
+    }
 }

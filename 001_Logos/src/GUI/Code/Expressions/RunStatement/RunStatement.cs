@@ -90,7 +90,7 @@ namespace Logos
             mainInputScan.BufferFront(); // move to expr start
       }
       // now parse run arg
-      LogoExpression arg = LogoExpression.ParseArgExpression(mainInputScan, this, wExpr);
+      LogoExpression arg = ParseArgExpression(mainInputScan, this, wExpr);
       if (arg == null)
       {
         Error = ParserMessages.ExprFormat;
@@ -124,7 +124,7 @@ namespace Logos
           IsCorrect = false;
         else
         { // code is now parent's Subexpr; swallow ConstListStatement argument Precompiled Expr;
-          expression = argUnboxer.Precompile(wExpr, reportCountingExprMode: false);
+          expression = argUnboxer.Precompile(wExpr, false);
           if (expression == null)
             IsCorrect = false;
           CanOutputBlock = argUnboxer.CanOutputBlock;

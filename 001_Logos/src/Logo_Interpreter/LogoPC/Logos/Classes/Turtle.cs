@@ -3,8 +3,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
 
-using Logos.Utility;
-using Logos.Interface;
 using Logos.Expressions;
 
 namespace Logos

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Linq.Expressions;
-using Logos.Utility;
 using Logos.Expressions;
 using Logos;
 

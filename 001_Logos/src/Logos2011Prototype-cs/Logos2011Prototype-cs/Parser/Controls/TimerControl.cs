@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
-using Logos.Utility;
 
 namespace Logos
 {

@@ -127,7 +127,7 @@ namespace Logos
                                 return;
                             }
 
-                            ConstValue = ConstValue || argValue;
+                            ConstValue = (bool)ConstValue || argValue;
                             expression = Expression.Constant(ConstValue, typeof(bool));
                         }
                         else

@@ -22,7 +22,7 @@ namespace Logos {
     public static LogoColor White=> new(0xFFFFFFFF);
     public static LogoColor Transparent=> new(0x00000000);
 
-    public static LogoColor FromRGBA(int r, int g, int b, int a) { return new(a<<24 | r<<16 | g<<8 | b); } 
+    public static LogoColor FromRGBA(int r, int g, int b, int a = 255) { return new(a<<24 | r<<16 | g<<8 | b); } 
 
     public LogoArray ToLogoArray() => new LogoArray(colorIScaleFactor*R, colorIScaleFactor*G, colorIScaleFactor*B, colorIScaleFactor*A);
 
