@@ -284,7 +284,7 @@ namespace Logos
                                 {
                                     mainInputScan.BufferFront();
                                     LastToken = mainInputScan.Buffer;
-                                    if (mainInputScan.Buffer.Class != Token.TClass.Identifier)
+                                    if (mainInputScan.Buffer.Class != Token.TClass.String)
                                     {
                                         this.Error = FunctionMessages.FullHeaderIncomplete + Environment.NewLine +
                                             mainInputScan.Buffer.ToStringFull() + Environment.NewLine + ParserMessages.ExpectedString;
@@ -337,7 +337,7 @@ namespace Logos
                                 LastToken = mainInputScan.Buffer;
                                 brackets.BufferFront();
                                 string argName;
-                                if (brackets.Buffer.Class == Token.TClass.Identifier &&
+                                if (brackets.Buffer.Class == Token.TClass.String &&
                                     brackets.Buffer.Code.Length > 1 && brackets.Buffer.Code[0] == ':')
                                 {
                                     argName = brackets.Buffer.Code.Substring(1);
