@@ -1,0 +1,85 @@
+// Test helper: runs the program's own window (TestGuiSimple.MainWnd) on a UI thread and
+// types POOL code into its editor as a user does (text, then Enter), waiting for the run.
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using TestGuiSimple;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public static class Pool
+{
+    static MainWnd wnd;
+    static readonly ManualResetEventSlim ready = new ManualResetEventSlim(false);
+
+    public static MainWnd Window { get { Start(); return wnd; } }
+
+    public static T Field<T>(string name)
+    {
+        return (T)typeof(MainWnd).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Window);
+    }
+
+    public static WinLogoGui.TurtleCodeInput Editor { get { return Field<WinLogoGui.TurtleCodeInput>("codeInputBox"); } }
+    public static WinLogoGui.TurtleGrfx2DOutForm Graphics { get { return Field<WinLogoGui.TurtleGrfx2DOutForm>("grfxOutForm"); } }
+
+    static void Start()
+    {
+        lock (ready) {
+            if (wnd != null) return;
+            var ui = new Thread(() => {
+                wnd = new MainWnd();
+                wnd.Shown += (s, e) => ready.Set();
+                Application.Run(wnd);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            if (!ready.Wait(120000)) throw new TimeoutException("window did not open");
+        }
+    }
+
+    public static T OnUi<T>(Func<T> f) { return (T)Window.Invoke(f); }
+
+    /// <summary>Types each line of code and Enter; returns what the run wrote to Output and to Errors.</summary>
+    public static string Type(string code, out string errors)
+    {
+        var txt = Field<TextBox>("txtOutForm");
+        var err = Field<TextBox>("errOutForm");
+        int t0 = OnUi(() => txt.TextLength), e0 = OnUi(() => err.TextLength);
+        foreach (string line in code.Replace("\r", "").Split('\n')) {
+            OnUi(() => {
+                var ci = Editor;
+                ci.Select(ci.TextLength, 0);
+                ci.SelectedText = line + "\n";
+                typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(ci, new object[] { new KeyEventArgs(Keys.Return) });
+                return 0;
+            });
+            var until = DateTime.Now.AddSeconds(20);
+            while (OnUi(() => Editor.ReadOnly)) {
+                if (DateTime.Now > until) throw new TimeoutException("run did not end: " + line);
+                Thread.Sleep(20);
+            }
+        }
+        OnUi(() => 0); // let queued output land
+        errors = OnUi(() => err.Text.Substring(Math.Min(e0, err.TextLength)));
+        return OnUi(() => txt.Text.Substring(Math.Min(t0, txt.TextLength)));
+    }
+
+    /// <summary>Types code that must run without errors; returns its output.</summary>
+    public static string Run(string code)
+    {
+        string errors;
+        string output = Type(code, out errors);
+        Assert.Equal("", errors);
+        return output;
+    }
+
+    /// <summary>Output lines of a run without errors.</summary>
+    public static string[] Lines(string code)
+    {
+        return Run(code).Replace("\r", "").TrimEnd('\n').Split('\n');
+    }
+}

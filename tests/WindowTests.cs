@@ -1,0 +1,31 @@
+using System;
+using Xunit;
+
+public class WindowTests
+{
+    [Fact]
+    public void EnterRunsALineAndPrints()
+    {
+        Assert.Equal(new[] { "hello", "11" }, Pool.Lines("print \"hello\nprint 3 + 4 * 2"));
+    }
+
+    [Fact]
+    public void RunTimeErrorGoesToTheErrorsTab()
+    {
+        string errors;
+        Pool.Type("print :nosuchvariable", out errors);
+        Assert.Contains("nosuchvariable", errors);
+        Assert.Equal("Errors", Pool.OnUi(() => Pool.Field<System.Windows.Forms.TabControl>("outputTabs").SelectedTab.Text));
+        Pool.OnUi(() => Pool.Field<System.Windows.Forms.TabControl>("outputTabs").SelectedIndex = 0);
+    }
+
+    [Fact]
+    public void CompileErrorIsMarkedInTheEditor()
+    {
+        var errList = typeof(WinLogoGui.TurtleCodeInput).GetField("errList",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        string errors;
+        Assert.Equal("", Pool.Type("print 2 nosuchprocedure", out errors));
+        Assert.NotEqual(0, Pool.OnUi(() => ((System.Collections.ICollection)errList.GetValue(Pool.Editor)).Count));
+    }
+}
