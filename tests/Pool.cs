@@ -24,6 +24,15 @@ public static class Pool
     public static WinLogoGui.TurtleCodeInput Editor { get { return Field<WinLogoGui.TurtleCodeInput>("codeInputBox"); } }
     public static WinLogoGui.TurtleGrfx2DOutForm Graphics { get { return Field<WinLogoGui.TurtleGrfx2DOutForm>("grfxOutForm"); } }
 
+    /// <summary>The errors marked in the editor (TurtleCodeInput.errList).</summary>
+    public static System.Collections.IList Marks
+    {
+        get {
+            return (System.Collections.IList)typeof(WinLogoGui.TurtleCodeInput)
+                .GetField("errList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Editor);
+        }
+    }
+
     static void Start()
     {
         lock (ready) {
@@ -42,13 +51,15 @@ public static class Pool
 
     public static T OnUi<T>(Func<T> f) { return (T)Window.Invoke(f); }
 
-    /// <summary>Types each line of code and Enter; returns what the run wrote to Output and to Errors.</summary>
-    public static string Type(string code, out string errors)
+    /// <summary>Types each line of code and Enter (or, asOneInput, all the lines and then one Enter,
+    /// as when a loaded file is run); returns what the run wrote to Output and to Errors.</summary>
+    public static string Type(string code, out string errors, bool asOneInput = false)
     {
         var txt = Field<TextBox>("txtOutForm");
         var err = Field<TextBox>("errOutForm");
-        int t0 = OnUi(() => txt.TextLength), e0 = OnUi(() => err.TextLength);
-        foreach (string line in code.Replace("\r", "").Split('\n')) {
+        int t0 = OnUi(() => txt.TextLength), e0 = OnUi(() => err.TextLength), m0 = OnUi(() => Marks.Count);
+        code = code.Replace("\r", "");
+        foreach (string line in asOneInput ? new[] { code } : code.Split('\n')) {
             OnUi(() => {
                 var ci = Editor;
                 ci.Select(ci.TextLength, 0);
@@ -65,21 +76,23 @@ public static class Pool
         }
         OnUi(() => 0); // let queued output land
         errors = OnUi(() => err.Text.Substring(Math.Min(e0, err.TextLength)));
+        for (int i = m0; i < OnUi(() => Marks.Count); i++) // errors marked in the editor (compile errors are only marked)
+            errors += "mark: " + OnUi(() => Marks[i].GetType().GetField("message", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Marks[i])) + "\n";
         return OnUi(() => txt.Text.Substring(Math.Min(t0, txt.TextLength)));
     }
 
     /// <summary>Types code that must run without errors; returns its output.</summary>
-    public static string Run(string code)
+    public static string Run(string code, bool asOneInput = false)
     {
         string errors;
-        string output = Type(code, out errors);
+        string output = Type(code, out errors, asOneInput);
         Assert.Equal("", errors);
         return output;
     }
 
     /// <summary>Output lines of a run without errors.</summary>
-    public static string[] Lines(string code)
+    public static string[] Lines(string code, bool asOneInput = false)
     {
-        return Run(code).Replace("\r", "").TrimEnd('\n').Split('\n');
+        return Run(code, asOneInput).Replace("\r", "").TrimEnd('\n').Split('\n');
     }
 }

@@ -22,10 +22,8 @@ public class WindowTests
     [Fact]
     public void CompileErrorIsMarkedInTheEditor()
     {
-        var errList = typeof(WinLogoGui.TurtleCodeInput).GetField("errList",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         string errors;
         Assert.Equal("", Pool.Type("print 2 nosuchprocedure", out errors));
-        Assert.NotEqual(0, Pool.OnUi(() => ((System.Collections.ICollection)errList.GetValue(Pool.Editor)).Count));
+        Assert.StartsWith("mark: ", errors);
     }
 }

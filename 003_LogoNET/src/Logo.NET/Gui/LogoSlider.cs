@@ -105,10 +105,8 @@ namespace WinLogoGui
     #region ValueChanged-Eventhandler (execute if different values)
     int lastValueI;
     double lastValueD;
-    protected override void OnValueChanged(EventArgs e)
+    void LogoSlider_ValueChanged(object sender, EventArgs e)
     {
-      base.OnValueChanged(e);
-
       if (Value != lastValueI)
       {
         dVal = dMin + ((Value - Minimum) / scaleToInt);
@@ -232,6 +230,7 @@ namespace WinLogoGui
     public LogoSlider(Logos.Workspace w=null, string text = "text")
     {
       InitializeComponent();
+      ValueChanged += LogoSlider_ValueChanged;
 
       BackColor = System.Drawing.SystemColors.MenuBar;
 

@@ -314,8 +314,8 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
    void
       OnBoundsChanged(Logos.BoundsChangedEventArgs e)
    {
-      Logos.Workspace.SetPoolInfoValue("image_width", currentView.Width);
-      Logos.Workspace.SetPoolInfoValue("image_height", currentView.Height);
+      Logos.Workspace.SetPoolInfoValue("image_width", (double)currentView.Width);
+      Logos.Workspace.SetPoolInfoValue("image_height", (double)currentView.Height);
 
       // Invoke the event handlers.
       if (boundsChangedEvent != null)

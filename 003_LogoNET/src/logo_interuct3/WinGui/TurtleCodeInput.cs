@@ -116,8 +116,8 @@ namespace WinLogoGui
             dynamic sv = Logos.Workspace.GetSystemVarValue("sys_inf");
             sv.InternalSet("gui_name", "winforms");
             sv.InternalSet("gui_ver", v);
-            sv.InternalSet("screen_width", Screen.PrimaryScreen.Bounds.Width);
-            sv.InternalSet("screen_height", Screen.PrimaryScreen.Bounds.Height);
+            sv.InternalSet("screen_width", (double)Screen.PrimaryScreen.Bounds.Width);
+            sv.InternalSet("screen_height", (double)Screen.PrimaryScreen.Bounds.Height);
 
             if (Environment.OSVersion.Platform == PlatformID.Unix)
                 moreProtection = true;
