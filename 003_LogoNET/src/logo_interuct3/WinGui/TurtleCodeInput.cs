@@ -138,7 +138,8 @@ namespace WinLogoGui
                 case Keys.V:
                     // WinForms の控えめな仕様により、例外的に整形式でないテキストが転送されることがある。
                     // それに対する Clipboardオブジェクトを使ったクリップボード保存による回避策。
-                    if (e.Modifiers == Keys.Control && Clipboard.ContainsText())
+                    // (not on Mono: there re-putting the text empties the paste that follows)
+                    if (e.Modifiers == Keys.Control && Environment.OSVersion.Platform != PlatformID.Unix && Clipboard.ContainsText())
                     {
                         try
                         {
