@@ -399,7 +399,7 @@ namespace Logos
                                             Expression.Call(typeof(String).GetMethod("Format", new Type[] { typeof(string), typeof(object), typeof(object)}),
                                                                 Expression.Constant(Functions.FunctionMessages.TooManyArgs, typeof(string)),
                                                                 Expression.Convert(Expression.Property(functionExpr, "ArgDefCount"), typeof(object)),
-                                                                Expression.Convert(Expression.Constant(3, typeof(int)), typeof(object)))),
+                                                                Expression.Convert(Expression.Constant(4, typeof(int)), typeof(object)))),
                                         Expression.Throw(Expression.New(typeof(LogoRunException).GetConstructor(new Type[] { typeof(Token), typeof(Token), typeof(string)}),
                                                                 Expression.Constant(arg1.FirstToken),
                                                                 Expression.Constant(arg1.LastToken),

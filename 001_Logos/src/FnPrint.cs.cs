@@ -32,6 +32,7 @@ namespace Logos
             object outstr = w.GetLocalVarVal(0);
             //
             LogoExpression.ProcessPromise(ref outstr);
+            if (outstr == null) { w.Error = ParserMessages.ExpectedValue; return false; } // a failed ASK: its Promise has no value
 
             string printedValue;
 
@@ -48,6 +49,7 @@ namespace Logos
                 {
                     outstr = o;
                     LogoExpression.ProcessPromise(ref outstr);
+                    if (outstr == null) { w.Error = ParserMessages.ExpectedValue; return false; }
 
                     if (outstr is double)
                         printedValue += ' ' + ((double) outstr).ToString(Configuration.NumFormat);

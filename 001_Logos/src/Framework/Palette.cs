@@ -35,7 +35,7 @@ namespace Logos
 
       // AARRGGBB
       basicColors.Add(Logos.Variables.ColorNames.BROWN, new LogoColor(4289014314)); //  FFA52A2A
-      basicColors.Add(Logos.Variables.ColorNames.TAN, new LogoColor(13808780)); // 00D2B48C
+      basicColors.Add(Logos.Variables.ColorNames.TAN, new LogoColor(4291998860)); // FFD2B48C
       basicColors.Add(Logos.Variables.ColorNames.FOREST, new LogoColor(4280453922));  // FF228B22
       basicColors.Add(Logos.Variables.ColorNames.AQUA, new LogoColor(4278255615)); // FF00FFFF
       basicColors.Add(Logos.Variables.ColorNames.SALMON, new LogoColor(4294606962));

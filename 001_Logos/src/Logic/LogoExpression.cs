@@ -1021,7 +1021,7 @@ namespace Logos
         {
             if (uiArg.RunType == ReturnType.Null) { uiArg.Error = ParserMessages.ExpectedValue; return false; }
             if (uiArg.RunType == ReturnType.Newline) { uiArg.Error = ParserMessages.UnexpectedEnd; return false; }
-            if (uiArg.RunType != ReturnType.UiControl && uiArg.RunType != ReturnType.Label && uiArg.RunType != ReturnType.Button && uiArg.RunType != ReturnType.Slider && uiArg.RunType != ReturnType.ChkBox && uiArg.RunType != ReturnType.TxtBox && uiArg.RunType != ReturnType.Var)
+            if (uiArg.RunType != ReturnType.UiControl && uiArg.RunType != ReturnType.Label && uiArg.RunType != ReturnType.Button && uiArg.RunType != ReturnType.Slider && uiArg.RunType != ReturnType.ChkBox && uiArg.RunType != ReturnType.TxtBox && uiArg.RunType != ReturnType.ListView && uiArg.RunType != ReturnType.Var)
             { uiArg.Error = ParserMessages.ExpectedUiControl; return false; }
             return true;
         }
@@ -1530,6 +1530,7 @@ namespace Logos
                 case ReturnType.Slider:
                 case ReturnType.ChkBox:
                 case ReturnType.TxtBox:
+                case ReturnType.ListView:
                     return ParseDirect(lExpr, wExpr, typeof(ILogoUiControl));
                 case ReturnType.Var:
                     return ParseFromVar(lExpr, wExpr, typeof(ILogoUiControl), ParserMessages.ExpectedUiControl);

@@ -432,7 +432,7 @@ namespace Logos
 				ParseStringValue(scanExpr, wExpr, false);
 				expression = Expression.IfThen(Expression.NotEqual(Expression.Property(wExpr, "GrfxTarget"), Expression.Constant(null)),
 											Expression.Call(Expression.Property(wExpr, "GrfxTarget"), typeof(ITurtleGrfxInOut).GetMethod("SaveImageFile"),
-																ParseStringValue(scanExpr, wExpr, false)
+																Expression.Call(typeof(Workspace).GetMethod("AddCurrentDir"), ParseStringValue(scanExpr, wExpr, false))
 											));
 			}
 			else

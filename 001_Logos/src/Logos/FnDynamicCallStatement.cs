@@ -344,7 +344,7 @@ namespace Logos
                     expression = Expression.Block(typeof(object),
                                     vars,
                                     block);
-                    RunType = ReturnType.Var;
+                    RunType = mode == FnCallMode.Dot ? ReturnType.Null : ReturnType.Var; // a Dot call only becomes a value through '@' (ConvertToMemberCall)
                     break;
                 case FnCallMode.Use:
                     block.Add(Expression.Call(

@@ -42,8 +42,8 @@ namespace WinLogoGui
          BitmapData bitmapData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                                               System.Drawing.Imaging.ImageLockMode.ReadOnly, bmp.PixelFormat);
          int heightInPixels = bmp.Height;
-         int countInPixels = heightInPixels * bitmapData.Stride;
-         LogoImage img = new LogoImage(bmp.Width, heightInPixels, countInPixels >> 2);
+         int countInPixels = (heightInPixels * bitmapData.Stride) >> 2;
+         LogoImage img = new LogoImage(bmp.Width, heightInPixels, bitmapData.Stride >> 2);
          Int32* srcPtr = (Int32*)bitmapData.Scan0.ToPointer();
          unsafe
          {

@@ -593,6 +593,7 @@ namespace WinLogoGui
             bool lockAcquired = false;
             try
             {
+                isFnRendering = true;
                 if (f.Args.Count == 3) {
                     Monitor.Enter(foreImage, ref lockAcquired);
                     if (!lockAcquired) throw new Exception();
@@ -681,7 +682,7 @@ namespace WinLogoGui
 
         public bool RenderForeground(Function f, Vector2 p0, Vector2 p1, double alpha)
         {
-            if (f.Args.Count != 2) return false;
+            if (f.Args.Count != 2 && f.Args.Count != 3) return false;
             if (f.Args[0].Hash != xCorHash || f.Args[1].Hash != yCorHash) return false;
             Task<bool> rendering;
             lock (drawing)

@@ -251,6 +251,7 @@ namespace Logos
         CancellationTokenSource cts;
         volatile Turtle turtle;
         volatile Thread runThread;
+        volatile TurtleControl answering; // the turtle whose ASK this one runs now
         volatile bool canCollide = false;
         int signalHandlers = 0;
 
@@ -427,6 +428,7 @@ namespace Logos
                         if (ok) result = w.GetOutput();
                     }
                     else w.Error = ParserMessages.ExpectedListOrFn;
+                    LogoExpression.ProcessPromise(ref result); // a nested ASK: its answer, not its Promise
                 }
                 finally { w.LeaveLocalFrame(); }
             }
@@ -451,12 +453,14 @@ namespace Logos
             w.OnErrOutput(string.IsNullOrEmpty(msg) ? head : head + Environment.NewLine + msg);
         }
 
-        Task<object> Post(object code, object[] args, string[] names, bool anonymous)
+        Task<object> Post(object code, object[] args, string[] names, bool anonymous, TurtleControl asker = null)
         {
             return Enqueue(delegate
             {
                 object result;
+                answering = asker;
                 if (!RunCode(code, args, names, anonymous, out result)) Report(FunctionMessages.CodeExecutionFailed);
+                answering = null;
                 return result;
             });
         }
@@ -617,6 +621,7 @@ namespace Logos
             foreach (object o in ts)
             {
                 TurtleControl t = o as TurtleControl;
+                if (t == this) continue; // ALL includes the asking turtle: the others are meant
                 if (!CanSendTo(t)) throw new LogoRunException(W.Error);
                 targets.Add(t);
             }
@@ -628,15 +633,32 @@ namespace Logos
         /// </summary>
         public void Ask(TurtleControl t, object code, object[] args, out object result)
         {
-            if (!CanSendTo(t)) throw new LogoRunException(W.Error);
-            result = new Promise(t.Post(code, args, null, false), turtle);
+            result = null; // with W.Error set: the ASK's value fails where it is used, marked there
+            if (!CanSendTo(t) || WaitsForMe(t)) return;
+            result = new Promise(t.Post(code, args, null, false, this), turtle);
         }
 
         public void Ask(ILogoRCollection ts, object code, object[] args, out object result)
         {
             var list = new LogoList();
-            foreach (TurtleControl t in Targets(ts)) list.AddLast(new Promise(t.Post(CodeFor(code), args, null, false), turtle));
+            foreach (TurtleControl t in Targets(ts))
+                if (WaitsForMe(t)) throw new LogoRunException(W.Error);
+                else list.AddLast(new Promise(t.Post(CodeFor(code), args, null, false, this), turtle));
             result = list;
+        }
+
+        /// <summary>
+        /// Whether t waits for this turtle's answer to its ASK (also through others): t cannot answer then.
+        /// </summary>
+        bool WaitsForMe(TurtleControl t)
+        {
+            for (TurtleControl a = answering; a != null; a = a.answering)
+                if (a == t)
+                {
+                    W.Error = TurtleCtrlNames.TurtleWaitMyself;
+                    return true;
+                }
+            return false;
         }
 
         /// <summary>
@@ -842,7 +864,7 @@ namespace Logos
         {
             VTEntry entry = Handler(e.Hash);
             if (entry == null) return;
-            object[] args = { e.Name, e.Data, e.Turtle };
+            object[] args = { e.Name, e.Data ?? new LogoList(), e.Turtle }; // SIGNAL without data: an empty list
             Task task;
             if (Thread.CurrentThread == runThread) task = Task.FromResult(RunHandler(entry.Ref, args));
             else task = Enqueue(() => RunHandler(entry.Ref, args));
@@ -943,7 +965,6 @@ namespace Logos
         void Release()
         {
             Turtle t = turtle;
-            t.ParentInstance?.RemoveChild(t);
             t.Dispose();
             scheduler.Dispose();
         }

@@ -230,7 +230,6 @@ namespace WinLogoGui
     public LogoSlider(Logos.Workspace w=null, string text = "text")
     {
       InitializeComponent();
-      ValueChanged += LogoSlider_ValueChanged;
 
       BackColor = System.Drawing.SystemColors.MenuBar;
 
@@ -264,6 +263,7 @@ namespace WinLogoGui
       scaleToInt = 1.0;
       dStep = TickFrequency;
       snapToTicks = false;
+      ValueChanged += LogoSlider_ValueChanged;
 
       GetTextFunc = delegate() { return caption.Text; };
 

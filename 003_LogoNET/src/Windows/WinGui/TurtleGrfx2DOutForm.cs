@@ -1079,7 +1079,9 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
          g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighSpeed;
          lock (renderLock)
          {
+            ImageLayer.InvalidateImage(Logos.RenderRequestMode.FullRedraw);
             ImageLayer.RenderImageTo(g, currentView);
+            ImageLayer.InvalidateImage();
          }
       }
 

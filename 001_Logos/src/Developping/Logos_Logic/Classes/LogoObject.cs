@@ -42,7 +42,7 @@ namespace Logos
         public virtual void Dispose()
         {
             // unregister from parent block if it is defined...
-            if (this.Parent as Function != null) (this.Parent as Function).RemoveChild(this);
+            if (this.ParentInstance != null) this.ParentInstance.RemoveChild(this);
         }
 
         #endregion

@@ -65,7 +65,7 @@ namespace Logos
                     false,
                     default(CancellationToken),
                     FnCallMode.Call,
-                    "word");
+                    "arg");
                 if (e == null)
                 {
                     this.Error = ParserMessages.ExprFormat;
