@@ -14,8 +14,9 @@ public class CoreTests
     [Fact]
     public void ProceduresOfOneInputMayCallEachOther()
     {
-        Assert.Equal(new[] { "42", "true" }, Pool.Lines(
+        Assert.Equal(new[] { "42", "5", "true" }, Pool.Lines(
             "to core.fw1\noutput core.fw2 + 1\nend\nto core.fw2\noutput 41\nend\nprint core.fw1\n" +
+            "to core.ua\nuse core.ub\nprint :core.ubv\nend\nto core.ub\nmake \"core.ubv 5\nend\ncore.ua\n" +
             "to core.even :n\nif :n = 0 [output \"true]\noutput core.odd :n - 1\nend\n" +
             "to core.odd :n\nif :n = 0 [output \"false]\noutput core.even :n - 1\nend\nprint core.odd 7", true));
     }

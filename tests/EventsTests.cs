@@ -118,6 +118,7 @@ public class EventsTests
     public void TurtleCollisionAndInteractionRunInBothTurtles()
     {
         try {
+            ClearAll(); // a fresh first turtle: radius and walls as at start
             Pool.Run("to onturtlecollision :turtle :vdir :tdist\nprint (list \"collision :turtle round first :vdir :tdist)\noutput 1\nend\n" +
                 "to onturtleinteraction :turtle :vdir :mag :drest\nprint (list \"interaction who :turtle round first :vdir :mag :drest)\nend\n" +
                 "make \"ev.other (newt [pu setxy 60 0])");

@@ -51,7 +51,7 @@ public class FilesTests
     {
         InFolders((work, code) => {
             File.WriteAllText(Path.Combine(code, "second.lgo"), "make \"fincluded 42\nto fdouble :x\noutput :x * 2\nend\n");
-            Assert.Equal(new[] { "[1 2 3]", "{{1 2} {3 4}}", "a", "True", "False", "84" }, Pool.Lines(
+            Assert.Equal(new[] { "[1 2 3]", "{{1 2} {3 4}}", "a", "True", "False", "84", "8" }, Pool.Lines(
                 "writedata [1 2 3] \"data.txt\n" +
                 "writedata {{1 2} {3 4}} \"table.txt\n" +
                 "writedata [[a b c]] \"line.txt\n" +
@@ -61,7 +61,8 @@ public class FilesTests
                 "print file? \"data.txt\n" +
                 "print filep \"second.lgo\n" +
                 "include \"second.lgo\n" +
-                "print fdouble :fincluded"));
+                "print fdouble :fincluded\n" +
+                "print run [fdouble 4]"));
             Assert.Equal("1\n2\n3\n", File.ReadAllText(Path.Combine(work, "data.txt")).Replace("\r", ""));
 
             string errors;

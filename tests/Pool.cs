@@ -37,15 +37,20 @@ public static class Pool
     {
         lock (ready) {
             if (wnd != null) return;
+            Exception failed = null;
             var ui = new Thread(() => {
-                wnd = new MainWnd();
-                wnd.Shown += (s, e) => ready.Set();
-                Application.Run(wnd);
+                try {
+                    wnd = new MainWnd();
+                    wnd.Shown += (s, e) => ready.Set();
+                    Application.Run(wnd);
+                }
+                catch (Exception ex) { failed = ex; ready.Set(); }
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
             if (!ready.Wait(120000)) throw new TimeoutException("window did not open");
+            if (failed != null) throw new InvalidOperationException("window did not open", failed);
         }
     }
 

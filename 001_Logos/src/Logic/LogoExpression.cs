@@ -547,6 +547,7 @@ namespace Logos
                 {
                     if (forcedObjOut)
                     {
+                        RunType = ReturnType.Var; // the block outputs its last value as an object
                         ParameterExpression result = Expression.Variable(typeof(object), "result");
                         lExpr[pLastIdx] = Expression.Assign(result, Expression.Convert(priorLE.Expr, typeof(object)));
                         lExpr.Add(result);

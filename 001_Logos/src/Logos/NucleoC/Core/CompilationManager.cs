@@ -32,8 +32,9 @@ namespace Logos
         }
 
         /// <summary>
-        /// Compiles all bodies queued under the context or one of its children.
-        /// The bodies run side by side, a body may wait (USE) for another one of the same input.
+        /// Compiles all bodies queued under the context or one of its children, one after another in
+        /// their order; a body that waits (USE of a body of the same input not compiled yet) lets the
+        /// next ones start beside it, so that it does not wait for ever.
         /// </summary>
         /// <returns>The joined error messages, empty if all bodies compiled.</returns>
         public static string Compile(Parser context, CancellationToken ct)
@@ -52,12 +53,19 @@ namespace Logos
                 for (int i = 0; i < entries.Count; i++)
                 {
                     Entry entry = entries[i];
+                    Thread worker = null;
                     tasks[i] = Task<string>.Factory.StartNew(
-                        (c) => Run(entry, (CancellationToken)c),
+                        (c) => { worker = Thread.CurrentThread; return Run(entry, (CancellationToken)c); },
                         ct,
                         CancellationToken.None,
                         TaskCreationOptions.LongRunning,
                         TaskScheduler.Default);
+                    // a body reads the output type of the bodies before it: those must be done, or waiting
+                    while (!tasks[i].Wait(10))
+                    {
+                        Thread w = worker;
+                        if (w != null && (w.ThreadState & ThreadState.WaitSleepJoin) != 0) break;
+                    }
                 }
                 Task.WaitAll(tasks);
                 for (int i = 0; i < tasks.Length; i++) results[i] = tasks[i].Result;
