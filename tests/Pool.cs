@@ -33,24 +33,32 @@ public static class Pool
         }
     }
 
+    static Exception startFailure;
+
     static void Start()
     {
         lock (ready) {
+            if (startFailure != null) throw new InvalidOperationException("window did not open", startFailure);
             if (wnd != null) return;
+            MainWnd shown = null;
             Exception failed = null;
             var ui = new Thread(() => {
                 try {
-                    wnd = new MainWnd();
-                    wnd.Shown += (s, e) => ready.Set();
-                    Application.Run(wnd);
+                    var w = new MainWnd();
+                    w.Shown += (s, e) => { shown = w; ready.Set(); };
+                    Application.Run(w);
                 }
                 catch (Exception ex) { failed = ex; ready.Set(); }
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
-            if (!ready.Wait(120000)) throw new TimeoutException("window did not open");
-            if (failed != null) throw new InvalidOperationException("window did not open", failed);
+            if (!ready.Wait(120000)) failed = new TimeoutException("no Shown event");
+            if (shown == null) {
+                startFailure = failed;
+                throw new InvalidOperationException("window did not open", failed);
+            }
+            wnd = shown;
         }
     }
 
