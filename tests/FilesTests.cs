@@ -16,14 +16,6 @@ public class FilesTests
         return string.Format((string)msg, path);
     }
 
-    static TurtleControl Turtle
-    {
-        get {
-            return Pool.OnUi(() => (TurtleControl)typeof(WinLogoGui.TurtleCodeInput)
-                .GetField("tCtrl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Pool.Editor));
-        }
-    }
-
     /// <summary>Runs body with the working folder (pool config current_dir) and the code folder
     /// (as MainWnd sets them for a file given on the command line) in fresh temporary folders.</summary>
     static void InFolders(Action<string, string> body)
@@ -31,17 +23,17 @@ public class FilesTests
         string work = Path.Combine(Path.GetTempPath(), "poolfiles-" + Guid.NewGuid().ToString("N"));
         string code = Path.Combine(work, "code");
         Directory.CreateDirectory(code);
-        string oldCodeDir = Turtle.CodeDir;
+        string oldCodeDir = Pool.EditorTurtle.CodeDir;
         string oldDir = (string)Configuration.GetValue("CurrentDir");
         try {
             Pool.Run("setitem \"current_dir :pool_cfg \"|" + work + "|");
             Assert.Equal(work, (string)Configuration.GetValue("CurrentDir"));
-            Turtle.CodeDir = code;
+            Pool.EditorTurtle.CodeDir = code;
             body(work, code);
         }
         finally {
             Configuration.SetValue(null, "CurrentDir", oldDir);
-            Turtle.CodeDir = oldCodeDir;
+            Pool.EditorTurtle.CodeDir = oldCodeDir;
             Directory.Delete(work, true);
         }
     }

@@ -33,20 +33,6 @@ public class GraphicsTests
         Pool.Run("setpc \"defaultpen setps 1 setbg \"defaultbg wrap st pd cs");
     }
 
-    // colour shown by the graphics pane at turtle coordinates (x, y)
-    static Color Screen(double x, double y)
-    {
-        var g = Pool.Graphics;
-        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-        object renderLock = typeof(WinLogoGui.TurtleGrfx2DOutForm).GetField("renderLock", flags).GetValue(g);
-        return Pool.OnUi(() => {
-            lock (renderLock) {
-                var bkg = (Bitmap)typeof(WinLogoGui.TurtleGrfx2DOutForm).GetField("bkg", flags).GetValue(g);
-                PointF p = g.ConvertToViewCor((float)x, (float)y);
-                return bkg.GetPixel((int)Math.Round(p.X), (int)Math.Round(p.Y));
-            }
-        });
-    }
 
     // types code whose error cannot be placed in the editor: the program shows it in a message box,
     // which is read and closed here as a user would
@@ -159,8 +145,8 @@ public class GraphicsTests
     {
         try {
             Pool.Run("cs ht pd setbg \"yellow setpc \"blue setps 3 fd 40 refresh");
-            Assert.Equal(Color.Yellow.ToArgb(), Screen(-60, -60).ToArgb());
-            Assert.Equal(Color.Blue.ToArgb(), Screen(0, 20).ToArgb());
+            Assert.Equal(Color.Yellow.ToArgb(), Pool.Screen(-60, -60).ToArgb());
+            Assert.Equal(Color.Blue.ToArgb(), Pool.Screen(0, 20).ToArgb());
         } finally { Tidy(); }
     }
 
@@ -233,13 +219,13 @@ public class GraphicsTests
         try {
             Pool.Run("cs ht setbg \"white refresh setitem \"refresh :pool_cfg false\n" +
                      "pu setpos [50 0] pd setps 3 setpc \"blue fd 40");
-            Assert.Equal(Color.White.ToArgb(), Screen(50, 20).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), Pool.Screen(50, 20).ToArgb());
             Pool.Run("refresh");
-            Assert.Equal(Color.Blue.ToArgb(), Screen(50, 20).ToArgb());
+            Assert.Equal(Color.Blue.ToArgb(), Pool.Screen(50, 20).ToArgb());
             Pool.Run("pu setpos [80 0] pd fd 40 sync 10");
-            Assert.Equal(Color.White.ToArgb(), Screen(80, 20).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), Pool.Screen(80, 20).ToArgb());
             Pool.Run("syncr 10");
-            Assert.Equal(Color.Blue.ToArgb(), Screen(80, 20).ToArgb());
+            Assert.Equal(Color.Blue.ToArgb(), Pool.Screen(80, 20).ToArgb());
         } finally { Pool.Run("setitem \"refresh :pool_cfg true"); Tidy(); }
     }
 

@@ -24,6 +24,30 @@ public static class Pool
     public static WinLogoGui.TurtleCodeInput Editor { get { return Field<WinLogoGui.TurtleCodeInput>("codeInputBox"); } }
     public static WinLogoGui.TurtleGrfx2DOutForm Graphics { get { return Field<WinLogoGui.TurtleGrfx2DOutForm>("grfxOutForm"); } }
 
+    /// <summary>The turtle the editor talks to (TurtleCodeInput.tCtrl).</summary>
+    public static Logos.TurtleControl EditorTurtle
+    {
+        get {
+            return OnUi(() => (Logos.TurtleControl)typeof(WinLogoGui.TurtleCodeInput)
+                .GetField("tCtrl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Editor));
+        }
+    }
+
+    /// <summary>The colour the graphics pane shows at turtle coordinates (x, y).</summary>
+    public static System.Drawing.Color Screen(double x, double y)
+    {
+        var g = Graphics;
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        object renderLock = typeof(WinLogoGui.TurtleGrfx2DOutForm).GetField("renderLock", flags).GetValue(g);
+        return OnUi(() => {
+            lock (renderLock) {
+                var bkg = (System.Drawing.Bitmap)typeof(WinLogoGui.TurtleGrfx2DOutForm).GetField("bkg", flags).GetValue(g);
+                System.Drawing.PointF p = g.ConvertToViewCor((float)x, (float)y);
+                return bkg.GetPixel((int)Math.Round(p.X), (int)Math.Round(p.Y));
+            }
+        });
+    }
+
     /// <summary>The errors marked in the editor (TurtleCodeInput.errList).</summary>
     public static System.Collections.IList Marks
     {

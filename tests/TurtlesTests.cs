@@ -29,28 +29,6 @@ public class TurtlesTests
         return (bool)layer.GetType().GetProperty("TurtleIsCurrent").GetValue(layer);
     }
 
-    static TurtleControl EditorTurtle
-    {
-        get {
-            return Pool.OnUi(() => (TurtleControl)typeof(WinLogoGui.TurtleCodeInput)
-                .GetField("tCtrl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Pool.Editor));
-        }
-    }
-
-    // colour shown by the graphics pane at turtle coordinates (x, y)
-    static int Screen(double x, double y)
-    {
-        var g = Pool.Graphics;
-        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-        object renderLock = typeof(WinLogoGui.TurtleGrfx2DOutForm).GetField("renderLock", flags).GetValue(g);
-        return Pool.OnUi(() => {
-            lock (renderLock) {
-                var bkg = (Bitmap)typeof(WinLogoGui.TurtleGrfx2DOutForm).GetField("bkg", flags).GetValue(g);
-                PointF p = g.ConvertToViewCor((float)x, (float)y);
-                return bkg.GetPixel((int)Math.Round(p.X), (int)Math.Round(p.Y)).ToArgb();
-            }
-        });
-    }
 
     static string Errors(string code)
     {
@@ -69,7 +47,7 @@ public class TurtlesTests
                 "make \"tw1 (list (anewturtle [pu setpos [-70 0] pd setpc \"red seth 0 fd 40]) (anewt [pu setpos [70 0] pd setpc \"blue seth 0 fd 40]))\n" +
                 "print ask :tw1 [output pos]\nrefresh"));
             Assert.Equal(layers + 2, Layers);
-            Assert.True(Until(() => Screen(-70, 20) == Color.Red.ToArgb() && Screen(70, 20) == Color.Blue.ToArgb()));
+            Assert.True(Until(() => Pool.Screen(-70, 20).ToArgb() == Color.Red.ToArgb() && Pool.Screen(70, 20).ToArgb() == Color.Blue.ToArgb()));
         }
         finally {
             Pool.Run("invoke :tw1 [destroy]");
@@ -109,7 +87,7 @@ public class TurtlesTests
         string first = Pool.Lines("print who")[0];
         try {
             Assert.Equal(new[] { "tomo" }, Pool.Lines("make \"tt3 newturtle\n(setname \"tomo) @ :tt3\ntalkto #tomo\nprint who"));
-            Assert.Equal("tomo", EditorTurtle.ToString());
+            Assert.Equal("tomo", Pool.EditorTurtle.ToString());
             Assert.True(IsMarked("tomo"));
             Assert.False(IsMarked(first));
             Assert.Equal(new[] { first }, Pool.Lines("tto parent\nprint who"));
@@ -199,13 +177,13 @@ public class TurtlesTests
         string first = Pool.Lines("print who")[0];
         var txt = Pool.Field<TextBox>("txtOutForm");
         Pool.Run("make \"tz7 newturtle\ninvoke :tz7 [setname \"zed]\nmake \"v7 1\npu setpos [-80 -60] pd setpc \"red fd 30\nprint \"before\nrefresh");
-        Assert.True(Until(() => Screen(-80, -45) == Color.Red.ToArgb()));
+        Assert.True(Until(() => Pool.Screen(-80, -45).ToArgb() == Color.Red.ToArgb()));
         Assert.Equal("", Pool.Run("clearall"));
         Assert.Equal("", Pool.OnUi(() => txt.Text));
         Assert.Equal(new[] { "[" + first + "]", "{0 0}" }, Pool.Lines("print all\nprint pos\nrefresh"));
-        Assert.Equal(first, EditorTurtle.ToString());
+        Assert.Equal(first, Pool.EditorTurtle.ToString());
         Assert.True(Until(() => Layers == 1));
-        Assert.True(Until(() => Screen(-80, -45) != Color.Red.ToArgb()));
+        Assert.True(Until(() => Pool.Screen(-80, -45).ToArgb() != Color.Red.ToArgb()));
         Assert.Contains("v7", Errors("print :v7"));
         Assert.Contains("The turtle 'zed' does not exist.", Errors("print #zed"));
     }
