@@ -919,10 +919,7 @@ namespace Logos
         {
             TurtleControl prev = current;
             Turtle old = turtle;
-            DisableAll();
-            Workspace.RemoveSignaledTurtle(this);
-            cts.Cancel();
-            Unregister();
+            Detach();
             old.Dispose();
             // waits until all image layers are gone, only then the Workspace counter may start again
             if (grfxOut != null) grfxOut.ClearAll();
@@ -950,16 +947,24 @@ namespace Logos
                 if (State == TState.CLOSED) return Task.FromResult<object>(null);
                 State = TState.CLOSED;
             }
-            Unregister();
-            DisableAll();
-            Workspace.RemoveSignaledTurtle(this);
-            cts.Cancel();
+            Detach();
             if (Thread.CurrentThread == runThread)
             {
                 Release();
                 return Task.FromResult<object>(null);
             }
             return Task.Factory.StartNew(Release, CancellationToken.None, TaskCreationOptions.HideScheduler, scheduler);
+        }
+
+        /// <summary>
+        /// Takes the turtle out of the registry, parts its events and signals and stops its code and timers.
+        /// </summary>
+        void Detach()
+        {
+            Unregister();
+            DisableAll();
+            Workspace.RemoveSignaledTurtle(this);
+            cts.Cancel();
         }
 
         void Release()
