@@ -177,10 +177,10 @@ public class EventsTests
             Pool.Run("make \"ev.l timer [print (list \"list :iter (:time >= :dt)) if :iter = 2 [stoptimer :this]] 30");
             Assert.Equal("[list 1 True]\n[list 2 True]\n", WaitFor(t0, "[list 2"));
 
-            // a timer named by a word raises that signal with [iter dt time]
+            // a timer named by a word raises that signal with [iter dt time]; the name's case does not matter
             t0 = Mark();
-            Pool.Run("to onsignalev.sig :name :data :turtle\nprint (list :name count :data)\nstoptimer :ev.s\nend\nmake \"ev.s timer \"ev.sig 30");
-            Assert.Equal("[ev.sig 3]\n", WaitFor(t0, "ev.sig"));
+            Pool.Run("to onsignalev.sig :name :data :turtle\nprint (list :name count :data)\nstoptimer :ev.s\nend\nmake \"ev.s timer \"ev.Sig 30");
+            Assert.Equal("[ev.Sig 3]\n", WaitFor(t0, "ev.Sig"));
 
             string errors;
             Pool.Type("to ev.tick5 :a :b :c :d :e\nend\nmake \"ev.t5 timer $ev.tick5 30", out errors);
@@ -213,6 +213,9 @@ public class EventsTests
             int t0 = Mark();
             Assert.Equal("[" + me + " ev.ping [1 2] " + me + "]\nafter\n", Text("(signal \"ev.ping [1 2])\nprint \"after"));
             Assert.EndsWith("after\n[" + other + " ev.ping [1 2] " + me + "]\n", WaitFor(t0, other + " ev.ping"));
+            // signal names, constant or computed, are matched whatever their case, as procedure names are
+            Pool.Run("to onsignalEv.Up :name :data :turtle\nprint :name\nend");
+            Assert.Equal("ev.UP\nev.uP\n", Text("signalw \"ev.UP\nsignalw word \"ev. \"uP"));
 
             Assert.Equal("released\n", Text("invoke :ev.b [wait 200 signal \"ev.go]\nwaitsignal \"ev.go\nprint \"released"));
             Assert.Equal("released\n", Text("invoke :ev.b [wait 200 signal \"ev.go2]\n(waitsignal \"ev.go2 :ev.b)\nprint \"released"));

@@ -49,7 +49,7 @@ namespace Logos {
                 Hash = hash;
                 return;
             }
-            Hash = (Functions.EventHandleNames.ONSIGNAL + name).GetHashCode();
+            Hash = (Functions.EventHandleNames.ONSIGNAL + name).ToLower().GetHashCode();
         }
 
         /// <summary>

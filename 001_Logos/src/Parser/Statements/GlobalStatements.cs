@@ -172,7 +172,7 @@ namespace Logos
                     }
 
                     streamExpr = Expression.Constant(signal, typeof(String));
-                    hashExpr = Expression.Constant((EventHandleNames.ONSIGNAL + signal).GetHashCode(), typeof(Int32));
+                    hashExpr = Expression.Constant((EventHandleNames.ONSIGNAL + signal).ToLower().GetHashCode(), typeof(Int32));
                 }
                 else
                 {

@@ -48,7 +48,7 @@ namespace Logos
             signalData[1] = 0.0;
             signalData[2] = 0.0;
 
-            signalNameHash = (Functions.EventHandleNames.ONSIGNAL + signal).GetHashCode();
+            signalNameHash = (Functions.EventHandleNames.ONSIGNAL + signal).ToLower().GetHashCode();
 
             // start asyncronous execution
             periodicTask = PeriodicTaskFactory.Start(delegate (CancellationToken token)
