@@ -127,12 +127,14 @@ public class GraphicsTests
                 "setpc \"nosuchcolour print pencolor print item 4 color \"tan\n" +
                 "setpalette [[100 0 0] [0 0 100]] print count palette setpc 2 print pc\n" +
                 "setcolor 1 \"blue print color 1 setpalette \"rainbow print count palette\n" +
-                "settc \"blue print tc settc \"black");
+                "settc \"blue print tc settc \"black\n" +
+                "print item 1 (palette \"blendsnow)");
             Assert.Equal(Red, l[0]);
             Near("{0 50 100 100}", l[1], 0.5);
             Assert.Equal(new[] { Black, "100", "2", Blue, Blue }, l.Skip(2).Take(5).ToArray());
             Assert.True(int.Parse(l[7]) > 2);   // the rainbow palette is back
             Assert.Equal(Blue, l[8]);
+            Near("{0.78 10.2 95.7 100}", l[9], 0.5);
 
             string errors;
             Pool.Type("setpc [1 2]", out errors);

@@ -166,7 +166,7 @@ namespace Logos
         else
           b = 255;
 
-        paletteBlendSnow.Add(jj, LogoColor.FromRGBA(r, r, g, b));
+        paletteBlendSnow.Add(jj, LogoColor.FromRGBA(r, g, b));
       }
 
       palettes.Add(Logos.Variables.ColorNames.BLENDSNOW, paletteBlendSnow);
