@@ -219,6 +219,10 @@ public class EventsTests
 
             Assert.Equal("released\n", Text("invoke :ev.b [wait 200 signal \"ev.go]\nwaitsignal \"ev.go\nprint \"released"));
             Assert.Equal("released\n", Text("invoke :ev.b [wait 200 signal \"ev.go2]\n(waitsignal \"ev.go2 :ev.b)\nprint \"released"));
+            // a wait that timed out does not take a later signal from the next wait
+            string waited = Text("(waitsignal \"ev.late :ev.b 50)\ninvoke :ev.b [signal \"ev.late]\nwait 300\n" +
+                "make \"ev.t0 timemilli\n(waitsignal \"ev.late :ev.b 3000)\nprint timemilli - :ev.t0");
+            Assert.InRange(double.Parse(waited, System.Globalization.CultureInfo.InvariantCulture), 0, 1000);
         }
         finally { ClearAll(); }
     }

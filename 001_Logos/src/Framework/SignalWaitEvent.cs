@@ -132,6 +132,8 @@ namespace Logos
 
     public void Dispose()
     {
+      lock (waitList)
+        waitList.Remove(this);
       signaled.Dispose();
     }
   }

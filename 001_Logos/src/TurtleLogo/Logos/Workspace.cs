@@ -219,7 +219,7 @@ namespace Logos
                 }
             }
 
-            se.Wait(timeout, ct);
+            using (se) se.Wait(timeout, ct);
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace Logos
                     }
                 }
 
-                se.Wait(timeout, ct);
+                using (se) se.Wait(timeout, ct);
             }
             else
             {
@@ -308,7 +308,7 @@ namespace Logos
                 }
             }
 
-            se.Wait(timeout, ct);
+            using (se) se.Wait(timeout, ct);
         }
 
         public void WaitForSignal(object targ, string name, int timeout)
