@@ -147,7 +147,7 @@ namespace Logos
                       Token.TClass.BarString, line, col));
                     next = begin;
                     col += begin;
-                    while (next < token.Code.Length - newLineLength &&
+                    while (next <= token.Code.Length - newLineLength &&
                       token.Code[next] == Environment.NewLine[0])
                     {
                       Enqueue(new Token(Environment.NewLine, Token.TClass.BarNewline, line, col));
@@ -181,7 +181,10 @@ namespace Logos
                     scan.FlushBuffer();
                   }
                   else
+                  {
                     Enqueue(scan.FlushBuffer());
+                    stateStack.Pop();
+                  }
                   break;
                 case Token.TClass.Newline:
                   // ignore (flush) empty lines
