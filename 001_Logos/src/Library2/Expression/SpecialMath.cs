@@ -284,7 +284,18 @@ namespace Logos
                     }
                     else if (exponent == 0.5)
                     {
-                        expression = Expression.Call(SqrtStatement.m_Sqrt, ParseNumValue(arg1, wExpr));
+                        if (Configuration.AllowInfNaN)
+                            expression = Expression.Call(SqrtStatement.m_Sqrt, ParseNumValue(arg1, wExpr));
+                        else
+                            expression = Expression.Block(typeof(double), new ParameterExpression[] { varval },
+                                Expression.Assign(varval, ParseNumValue(arg1, wExpr)),
+                                Expression.IfThenElse(
+                                    Expression.GreaterThanOrEqual(varval, Expression.Constant(0.0, typeof(double))),
+                                    Expression.Assign(varval, Expression.Call(SqrtStatement.m_Sqrt, varval)),
+                                    Expression.Block(
+                                        Expression.Call(wExpr, Workspace.m_setError, Expression.Constant(ParserMessages.ExpectedNonNegative, typeof(string))),
+                                        Expression.Throw(Expression.New(LogoRunException.c_Token_Token_str, Expression.Constant(arg1.FirstToken, typeof(Token)), Expression.Constant(arg1.LastToken, typeof(Token)), Expression.Call(wExpr, Workspace.m_getError))))),
+                                varval);
                     }
                     else if (Configuration.AllowInfNaN || exponent - (int)exponent == 0)
                     {
