@@ -720,7 +720,7 @@ namespace Logos
             lExpr.End = code.Back;
             ParameterExpression wExpr = Expression.Parameter(typeof(Workspace), "workspace");
             string result = lExpr.ParseScan(code, wExpr, true);
-            if (lExpr.IsCorrect)
+            if (lExpr.IsCorrect && string.IsNullOrWhiteSpace(result))
             {
                 var parms = new ParameterExpression[] { wExpr };
                 var proc = lExpr.ParseToBlock(wExpr, true);
