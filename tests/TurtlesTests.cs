@@ -61,7 +61,7 @@ public class TurtlesTests
         string first = Pool.Lines("print who")[0];
         int layers = Layers;
         try {
-            Assert.Equal(new[] { "30", "True", "2", "[5 5]", "42", "tbee", "30", "1", "[tbee " + first + "]", "2" }, Pool.Lines(
+            Assert.Equal(new[] { "30", "True", "2", "[5 5]", "42", "tbee", "30", "1", "[{k 5}]", "[tbee " + first + "]", "2" }, Pool.Lines(
                 "make \"ta2 (newturtle [fd :arg1] 30)\nprint ycor @ :ta2\n" +   // NEWTURTLE waits for its code
                 "make \"tb2 newt\nprint turtle? :tb2\n" +
                 "make \"tl2 newturtles 2\nprint count :tl2\ninvoke :tl2 [rt 90 fd 5]\nprint ask :tl2 [output xcor]\n" +
@@ -69,6 +69,7 @@ public class TurtlesTests
                 "(setname \"tbee) @ :tb2\nprint who @ #tbee\n" +
                 "print (ask #tbee [output ask :arg1 [output ycor]] :ta2)\n" +  // a nested ASK gives the answer
                 "make \"pa2 ask :ta2 [output xcor + 1]\nprint :pa2\n" +         // a Promise is resolved where it is used
+                "make \"pd2 plist\nsetitem \"k :pd2 ask :ta2 [output 5]\nprint :pd2\n" +
                 "print ask :tb2 [output list this parent]\n" +
                 "make \"lk2 1\nlock \"lk2 [make \"lk2 :lk2 + 1]\nprint :lk2"));
             var all = Pool.Lines("print 1 + count ask all [output 1]\nprint count all"); // ALL asks the others

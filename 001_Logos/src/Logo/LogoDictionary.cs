@@ -344,7 +344,7 @@ namespace Logos
 
         public void DoResults()
         {
-            foreach (KeyValuePair<string, object> pair in items)
+            foreach (KeyValuePair<string, object> pair in new List<KeyValuePair<string, object>>(items))
             {
                 Promise prom = pair.Value as Promise;
                 if (prom != null)
