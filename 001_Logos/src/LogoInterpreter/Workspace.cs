@@ -530,13 +530,10 @@ namespace Logos
       // Output formatted runtime error messages to the specified destination.
       if( errOut == null )
       {
-        errOut = txtOut;
+        errOut = TextTarget;
       }
-      else
-      {
-        ErrTarget = errOut;
-        ErrOutput += ErrTarget.WriteLine;
-      }
+      ErrTarget = errOut;
+      ErrOutput += ErrTarget.WriteLine;
 
       // Attach to the graphics target
       if( grfxOut != null )
