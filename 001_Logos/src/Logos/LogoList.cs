@@ -506,17 +506,19 @@ namespace Logos
             if (filterHash != hval || filter == null)
             {
                 filterHash = hval;
+                filter = null;
                 Scanner scanner = new Scanner();
                 if (scanner.Run(preCode, line, col))
                 {
-                    filter = new Filter();
-                    if (!filter.Run(scanner))
+                    Filter newFilter = new Filter();
+                    if (!newFilter.Run(scanner))
                     {
-                        foreach (Token t in filter)
+                        foreach (Token t in newFilter)
                             if (!t.IsCorrect)
                                 throw new LogoCompilerException(t.ToStringFull(), t.Error, preCode);
                         throw new LogoCompilerException(ScannerMessages.ScannerCrush, preCode);
                     }
+                    filter = newFilter;
                 }
                 else
                 {
@@ -562,8 +564,8 @@ namespace Logos
             // compile code
             if (compilerHash != hval || !IsCompiled)
             {
-                compilerHash = hval;
                 RunFunc = LogoExpression.ParseToFunc(filter, parent, out lExpr).Compile();
+                compilerHash = hval;
             } 
         }
 
@@ -617,8 +619,9 @@ namespace Logos
         {
             if (anonymous == null)
             {
-                anonymous = new Function(0, w.Parent);
-                if (!fixedBlock) Compile(anonymous, allowRunType);
+                Function fn = new Function(0, w.Parent);
+                if (!fixedBlock) Compile(fn, allowRunType);
+                anonymous = fn;
             }
             return anonymous;
         }
