@@ -91,6 +91,8 @@ namespace Logos
         public void OnTurtleCollision(TurtleControl other, Vector3 vdir, double tdist, double drest)
         {
             other.Workspace.Lock();
+            try
+            {
 
             double weight = 1.0;
 
@@ -102,8 +104,11 @@ namespace Logos
             // multiple simultaneous collisions worked out with a relative weight
             other.Workspace.OnTurtleInteraction(new TurtleInteractionEventArgs(Parent.Ctrl, vdir, -weight, 0));
             OnTurtleInteraction(new TurtleInteractionEventArgs(other, vdir, weight, drest));
-
-            other.Workspace.Unlock();
+            }
+            finally
+            {
+                other.Workspace.Unlock();
+            }
         }
 
         #endregion
@@ -142,6 +147,8 @@ namespace Logos
             var vdir = new Vector3();
             var drest = dist;
             var lockAquired = false;
+            try
+            {
 
             // see whether a collision will occur; but if we are allowed to collide at all
             if (Parent.Ctrl.CanCollide)
@@ -489,6 +496,14 @@ namespace Logos
             if(lockAquired)
                 Monitor.Exit(globalMoveSync);
             --moveCallCounter;
+            }
+            catch
+            {
+                if (lockAquired)
+                    Monitor.Exit(globalMoveSync);
+                --moveCallCounter;
+                throw;
+            }
         }
         public Vector3 TurtlePos
         {
