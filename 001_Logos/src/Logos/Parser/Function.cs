@@ -520,7 +520,7 @@ namespace Logos
             ResetCompilation();
             if (code == null) code = new TokenQueue(bodyScan);
             this.Error = this.ParseScan(code, WExpr, false, ct);
-            if (!IsCorrect) return Error;
+            if (!IsCorrect) { this.compilerDone.Set(); return Error; }
             string msg = string.Empty;
             if (CreateCode) msg = CreateRunFunc(WExpr, ct);
             this.compilerDone.Set();
@@ -556,9 +556,9 @@ namespace Logos
             }
             set //Filtered scan
             {
+                bodyScan.Clear();
                 if (value != null)
                     while (value.Count > 0) bodyScan.Enqueue(value.Dequeue());
-                else bodyScan.Clear();
                 ResetCompilation();
             }
         }
