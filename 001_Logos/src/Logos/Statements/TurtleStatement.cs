@@ -61,7 +61,7 @@ namespace Logos
                 End = LastToken;
                 nameExpr = Expression.Constant(turtleName,typeof(string));
                 tExpr = Expression.Call(TurtleControl.m_GetTurtle_int,
-                                        Expression.Constant(LastToken.Hash,typeof(int)));
+                                        Expression.Constant(turtleName.GetHashCode(),typeof(int)));
                 first = FirstToken;  last = LastToken;
             }
             else if (FirstToken.Hash == hashTurtle)
