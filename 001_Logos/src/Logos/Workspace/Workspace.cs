@@ -173,7 +173,7 @@ namespace Logos
 		{
 			int hash = name.ToLower().GetHashCode();
 
-			sharedVariables.AddOrUpdate(hash, h => new Variable(name, h),
+			sharedVariables.AddOrUpdate(hash, h => new Variable(name, h, val),
 				(h, v) =>
 				{
 					v.Value = val;
