@@ -139,11 +139,7 @@ namespace Logos
         static TimerControl()
         {
             stopwatch.Start();
-            double t0 = ElapsedMs;
-            Thread.Sleep(100);
-            int n = (int)Math.Round(100 / (ElapsedMs - t0));
-            if (n < 1) n = 1;
-            tickToMs *= n;
+            tickToMs = 1000.0 / Stopwatch.Frequency;
         }
 
         public static double TimeNow { get { return (DateTime.Now.Ticks - t2010)/10000 + tAbsFlag; } }
