@@ -132,20 +132,22 @@ print (list (2 <= 2) (3 >= 4) (1 <> 2) (""a = ""a) (1 > 0))", out marks);
     {
         List<string> marks;
         var lines = Type(@"print (list sum 2 3 (sum 1 2 3) difference 10 4 product 3 4 (product 2 3 4) quotient 7 2)
-print (list modulo 7 3 remainder -7 3 power 2 10 sqrt 16 exp 0 log 1 abs -5 int -3.7 round 3.5 sign -4)
+print (list modulo 7 3 modulo -7 3 remainder -7 3 power 2 10 sqrt 16 exp 0 log 1 abs -5 int -3.7 round 3.5 sign -4)
 print (list 2 ^ 3 7 % 3 2 + 3 * 4 (2 + 3) * 4 10 / 4)
 print (list sin 30 cos 60 tan 45 asin 1 acos 0 atan 1)
 print (list radsin 0 radcos 0 radtan 0 radasin 0 radacos 1 radatan 0)
 print (list bitand 12 10 bitor 12 10 bitxor 12 10 bitnot 0 lshift 1 4)
 print (list infp 1 / 0 nanp 0 / 0 neginfp -1 / 0 posinfp 1 / 0 validnump 1 / 0 validnump 5)
 print sum ""abc 3
+make ""lgM difference 0 7
+print modulo :lgM 3
 rerandom 3
 make ""lgR random 1000
 rerandom 3
 print (list (:lgR = random 1000) random 1 (random 3 3) (runif 2 2) (rnorm 5 0) pick [7 7])", out marks);
-        Assert.Equal(new[] { "[5 6 6 12 24 3.5]", "[1 -1 1024 4 1 0 5 -3 4 -1]", "[8 1 14 20 2.5]",
+        Assert.Equal(new[] { "[5 6 6 12 24 3.5]", "[1 2 -1 1024 4 1 0 5 -3 4 -1]", "[8 1 14 20 2.5]",
             "[0.5 0.5 1 90 90 45]", "[0 1 0 0 0 0]", "[8 14 6 -1 16]", "[True True True True False True]",
-            "[True 0 3 2 5 7]" }, lines);
+            "2", "[True 0 3 2 5 7]" }, lines);
         Assert.Equal(new[] { "\"abc: A number was expected." }, marks);
     }
 

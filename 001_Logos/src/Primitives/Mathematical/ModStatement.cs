@@ -70,9 +70,29 @@ namespace Logos
           IsCorrect = false;
           return;
         }
-        ConstValue = dArg % dRArg;
+        double dRes = dArg % dRArg;
+        if (FirstToken.Hash == hashMod && dRes != 0 && (dRes < 0) != (dRArg < 0))
+          dRes += dRArg;
+        ConstValue = dRes;
         expression = Expression.Constant(ConstValue, typeof(double));
         IsConstant = true;
+      } else if (FirstToken.Hash == hashMod) {
+        Expression lhs = ParseIntValue(arg, wExpr);
+        Expression rhs = ParseIntValue(rArg, wExpr);
+        ParameterExpression a = Expression.Variable(lhs.Type, "a");
+        ParameterExpression b = Expression.Variable(rhs.Type, "b");
+        ParameterExpression r = Expression.Variable(lhs.Type, "r");
+        Expression zero = Expression.Default(lhs.Type);
+        expression = Expression.Convert(Expression.Block(new[] { a, b, r },
+            Expression.Assign(a, lhs),
+            Expression.Assign(b, rhs),
+            Expression.Assign(r, Expression.Modulo(a, b)),
+            Expression.Condition(
+                Expression.AndAlso(Expression.NotEqual(r, zero),
+                    Expression.NotEqual(Expression.LessThan(r, zero),
+                                        Expression.LessThan(b, zero))),
+                Expression.Add(r, b), r)),
+            typeof(double));
       } else {
         expression = Expression.Convert(Expression.Modulo(
                               ParseIntValue(arg, wExpr),
