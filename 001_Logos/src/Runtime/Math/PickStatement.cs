@@ -128,7 +128,7 @@ namespace Logos
                                 )
                             );
                         }
-                        RunType = ReturnType.Bool;
+                        RunType = ReturnType.String;
                         break;
                     case ReturnType.Var:
                         {
