@@ -35,7 +35,7 @@ namespace Logos
 
         public static void Rerandom(int seed)
         {
-            lock (random)
+            lock (rslots)
             {
                 lock (rslots[0])
                 {
@@ -60,7 +60,7 @@ namespace Logos
             if (r > 0)
             {
                 int rt;
-                lock (random)
+                lock (rslots)
                 {
                     int i = idx;
                     idx = (idx + 1) & kMask;
@@ -77,7 +77,7 @@ namespace Logos
             if (p0 < p1)
             {
                 double rt;
-                lock (random)
+                lock (rslots)
                 {
                     int i = idx;
                     idx = (idx + 1) & kMask;
@@ -94,7 +94,7 @@ namespace Logos
             if (p0 < p1)
             {
                 double rt;
-                lock (random)
+                lock (rslots)
                 {
                     int i = idx;
                     idx = (idx + 1) & kMask;
@@ -109,7 +109,7 @@ namespace Logos
         public static double NextGauss(double mu, double sigma)
         {
             double _u1, _u2;
-            lock (random)
+            lock (rslots)
             {
                 int i = idx;
                 idx = (idx + 1) & kMask;
