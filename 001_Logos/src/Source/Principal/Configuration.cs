@@ -451,6 +451,11 @@ namespace Logos
                     cfg = new ConfigEntry(name, val, min, max, false, persistent);
                     configSet.Add(cfg.Hash, cfg);
                 }
+                var customCachedField = typeof(Configuration).GetField("cached_" + name, BindingFlags.NonPublic | BindingFlags.Static);
+                if (customCachedField != null)
+                {
+                    customCachedField.SetValue(null, cfg.Value);
+                }
             }
         }
     }
