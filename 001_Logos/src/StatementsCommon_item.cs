@@ -74,6 +74,7 @@ namespace Logos
         switch (subexprList[thingArgIdx].RunType) {
         case ReturnType.Var:
         case ReturnType.List:
+        case ReturnType.PList:
         case ReturnType.Array:
           RunType = ReturnType.Var;
           break;
@@ -125,6 +126,7 @@ namespace Logos
           switch (subexprList[thingArgIdx].RunType) {
           case ReturnType.Var:
           case ReturnType.List:
+          case ReturnType.PList:
           case ReturnType.Array:
             RunType = ReturnType.Var;
             break;
