@@ -275,7 +275,7 @@ namespace Logos {//NOTE: arrays are "0"-Indexed internally, and "Origin"-Indexed
             LogoArray res = new LogoArray(items.Length, false);
             for (int i = 0; i < items.Length; i++) {
                 dynamic item = items[i];
-                if (!item.GetType().IsClass)
+                if ((object)item == null || !item.GetType().IsClass)
                     res[i] = item;
                 else {
                     if (refs == null) {
