@@ -49,7 +49,7 @@ namespace WinLogoGui
       {
         if (dbl >= x)
         {
-          if (dbl - x <= 0.5)
+          if (dbl - x <= dStep / 2)
           {
             x = dbl;
           }
