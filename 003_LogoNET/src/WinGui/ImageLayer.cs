@@ -810,7 +810,9 @@ namespace WinLogoGui
                         offset = y * stride + src;
                         for (int x = 0; x < wImg; ++x)
                         {
-                            pDst[dest + x] = scan0[offset + x];
+                            if (y >= 0 && y < bmData.Height && src + x >= 0 &&
+                                    src + x < bmData.Width)
+                                pDst[dest + x] = scan0[offset + x];
                         }
                         dest += wImg;
                     }
@@ -1333,13 +1335,19 @@ namespace WinLogoGui
                 {
                     string uname = "user_" + wParent.ToString(); 
                     TurtleImage t = new TurtleImage(headingImg, currentImg, hMode,"user");
-                    lock (turtleImgDb) turtleImgDb[uname] = t;
+                    TurtleImage old;
+                    lock (turtleImgDb) {
+                        turtleImgDb.TryGetValue(uname, out old);
+                        turtleImgDb[uname] = t;
+                    }
                     if (!ct.IsCancellationRequested) lock (foreImage)
                     {
                         SetTurtleImage(uname);
                         if (imageRenderRequest < RenderRequestMode.PartialRedraw)
                             imageRenderRequest = RenderRequestMode.PartialRedraw;
                     }
+                    lock (foreImage)
+                        if (old != null && old != t && old != currentTurtleImage) old.Dispose();
                 }, ct, taskCreateOpt, drawingScheduler);
         }
 
