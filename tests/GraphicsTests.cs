@@ -291,8 +291,8 @@ public class GraphicsTests
         Directory.CreateDirectory(dir);
         try {
             Pool.Run("cs ht setbg \"white pu setpos [0 -20] pd setps 5 setpc \"red fd 40\n" +
-                     "savescr \"|" + dir + "/one.png|\nsavescr \"|" + dir + "/two|");
-            foreach (string name in new[] { "one.png", "two.png" }) {   // the second save draws the same
+                     "savescr \"|" + dir + "/one.png|\nsavescr \"|" + dir + "/two|\nsavescr \"|" + dir + "/three.BMP|");
+            foreach (string name in new[] { "one.png", "two.png", "three.BMP" }) {   // the second save draws the same
                 using (var bmp = new Bitmap(Path.Combine(dir, name))) {
                     PointF p = Pool.OnUi(() => Pool.Graphics.ConvertToViewCor(0, 0));
                     Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel((int)p.X, (int)p.Y).ToArgb());

@@ -373,6 +373,15 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
    } // GrabFocus
 
    protected override
+      void OnPaint(PaintEventArgs pe)
+   {
+      lock (renderLock)
+      {
+         base.OnPaint(pe);
+      }
+   } // OnPaint
+
+   protected override
       void OnCreateControl()
    {
       base.OnCreateControl();
@@ -1089,10 +1098,12 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
       // http://www.codeproject.com/Articles/1310/GDI-Image-Encoder-and-Decoder-Capabilities-and-Pa
       string suffix = ".png";
       int si = filename.LastIndexOf('.');       // search from end b.c. of possible "."s in directory names
+      if (si <= filename.LastIndexOfAny(new char[] { '\\', '/' }) + 1)
+         si = -1;
       if (si > 0)
       {
          if (si < filename.Length - 1)
-            suffix = filename.Substring(si);
+            suffix = filename.Substring(si).ToLowerInvariant();
          else
             filename += "png";    // silly user did something like filename"."
       }
@@ -1119,6 +1130,10 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
          info = GetEncoderInfo("image/png");
          var ep = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Compression,(long)System.Drawing.Imaging.EncoderValue.CompressionLZW);
          eps.Param[0] = ep;
+         break;
+      default:
+         info = GetEncoderInfo("image/" + suffix.Substring(1));
+         eps = new System.Drawing.Imaging.EncoderParameters(0);
          break;
       }
 
