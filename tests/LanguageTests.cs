@@ -199,10 +199,12 @@ make ""lgT ""abc
 print :lgT + 1
 repeat :lgT [print 1]
 print power 2
+to lgBad
+print ]
 print 6", out marks);
         Assert.Equal(new[] { "6" }, lines);
         Assert.Equal(new[] { "\"x: A number was expected.", ":lgT: A number was expected.",
-            ":lgT: A number was expected.", "\n: Unexpected end of the code." }, marks);
+            ":lgT: A number was expected.", "\n: Unexpected end of the code.", "]: Unexpected closing bracket." }, marks);
     }
 
     [Fact]

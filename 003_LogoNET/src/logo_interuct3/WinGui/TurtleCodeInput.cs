@@ -478,6 +478,8 @@ namespace WinLogoGui
 
             if (buffclear)
             {
+                this.procDefTokenIdx = 0;
+                this.procDefLevel = 0;
                 this.currentCodeStartLine = this.Lines.Length - 1;
                 this.currentCodeStartIdx = this.Text.Length;
             }
