@@ -1,4 +1,4 @@
-// Jobs 20 and 22: POOL programs read sys_inf / pool_inf, set the pool configuration (pool_cfg),
+// POOL programs read sys_inf / pool_inf, set the pool configuration (pool_cfg),
 // and persistent settings survive Configuration.SaveAndClose (Settings, Mono's user.config).
 using System;
 using System.IO;

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using WinLogoGui;
 using Xunit;
 
-// Jobs 13-14: controls a POOL program makes on the graphics pane, their values and their handlers.
+// Controls a POOL program makes on the graphics pane, their values and their handlers.
 public class ControlsTests : IDisposable
 {
     readonly List<Control> before = Pool.OnUi(() => Pool.Graphics.Controls.Cast<Control>().ToList());

@@ -1,5 +1,5 @@
 using System.Linq;
-// Jobs 15, 17, 18: ON... event procedures, EVENTENABLE/EVENTDISABLE, timers and time, signals.
+// ON... event procedures, EVENTENABLE/EVENTDISABLE, timers and time, signals.
 // Mouse and key events are raised through the graphics form's own handlers on the UI thread.
 // Every test ends with CLEARALL: there is no way to erase a procedure, and event procedures
 // left behind would run in the turtles of other tests.

@@ -1,4 +1,4 @@
-// Jobs 10 and 19: POOL programs read and write files relative to the working folder,
+// POOL programs read and write files relative to the working folder,
 // include source files relative to the code folder and the include folders.
 using System;
 using System.Drawing;

@@ -1,4 +1,4 @@
-// Issue 10: the POOL language core typed into the window's editor.
+// The POOL language core typed into the window's editor.
 using System;
 using System.Collections.Generic;
 using Xunit;

@@ -1,4 +1,4 @@
-// Job 16: several turtles, each on its own workspace and thread: NEWTURTLE…, ASK/INVOKE, `@`,
+// Several turtles, each on its own workspace and thread: NEWTURTLE…, ASK/INVOKE, `@`,
 // TALKTO, SETNAME and `#name`, DESTROY, CLEARALL and a turtle clicked in the graphics pane.
 // Every test destroys the turtles it made (or ends with CLEARALL) so that the other test classes
 // go on talking to the first turtle alone.
