@@ -282,20 +282,9 @@ namespace Logos
                     {
                         expression = Expression.Divide(Expression.Constant(1.0, typeof(double)), ParseNumValue(arg1, wExpr));
                     }
-                    else if (exponent == 0.5)
+                    else if (exponent == 0.5 && Configuration.AllowInfNaN)
                     {
-                        if (Configuration.AllowInfNaN)
-                            expression = Expression.Call(SqrtStatement.m_Sqrt, ParseNumValue(arg1, wExpr));
-                        else
-                            expression = Expression.Block(typeof(double), new ParameterExpression[] { varval },
-                                Expression.Assign(varval, ParseNumValue(arg1, wExpr)),
-                                Expression.IfThenElse(
-                                    Expression.GreaterThanOrEqual(varval, Expression.Constant(0.0, typeof(double))),
-                                    Expression.Assign(varval, Expression.Call(SqrtStatement.m_Sqrt, varval)),
-                                    Expression.Block(
-                                        Expression.Call(wExpr, Workspace.m_setError, Expression.Constant(ParserMessages.ExpectedNonNegative, typeof(string))),
-                                        Expression.Throw(Expression.New(LogoRunException.c_Token_Token_str, Expression.Constant(arg1.FirstToken, typeof(Token)), Expression.Constant(arg1.LastToken, typeof(Token)), Expression.Call(wExpr, Workspace.m_getError))))),
-                                varval);
+                        expression = Expression.Call(SqrtStatement.m_Sqrt, ParseNumValue(arg1, wExpr));
                     }
                     else if (Configuration.AllowInfNaN || exponent - (int)exponent == 0)
                     {
