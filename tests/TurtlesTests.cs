@@ -144,6 +144,9 @@ public class TurtlesTests
             Assert.Contains("The execution of the code failed.", errors);
             Assert.Contains("A value was expected.", errors);
             Assert.DoesNotContain("Object reference", errors);
+            errors = Errors("print parse ask :tf5 [output nosuchvar5]");
+            Assert.Contains("A value was expected.", errors);
+            Assert.DoesNotContain("Object reference", errors);
         }
         finally {
             Pool.Run("invoke (list :te5 :tf5) [destroy]");

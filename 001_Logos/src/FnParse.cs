@@ -32,6 +32,7 @@ namespace Logos
             object word = w.GetLocalVarVal(0);
             //
             LogoExpression.ProcessPromise(ref word);
+            if (word == null) { w.Error = ParserMessages.ExpectedValue; return false; } // a failed ASK: its Promise has no value
 
             string strWord = word as string;
 
