@@ -257,9 +257,9 @@ namespace Logos
                 if (valueExpr.RunType == ReturnType.Var)
                 {
                     lst.Add(Expression.Assign(objTemp, valExpr));
-                    lst.Add(ThrowIfNull(objTemp, wExpr, valueExpr));
                     if (valueExpr.CanOutputBlock)
                         lst.Add(ThrowIfOutputReq(wExpr, valueExpr));
+                    lst.Add(ThrowIfNull(objTemp, wExpr, valueExpr));
                     if (stackIdx0 >= 0)
                         lst.Add(Expression.Call(wExpr, Workspace.m_SetLocalVarValByBaseIndex_int_o, arg0Idx,
                             objTemp));
