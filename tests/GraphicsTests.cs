@@ -128,13 +128,15 @@ public class GraphicsTests
                 "setpalette [[100 0 0] [0 0 100]] print count palette setpc 2 print pc\n" +
                 "setcolor 1 \"blue print color 1 setpalette \"rainbow print count palette\n" +
                 "settc \"blue print tc settc \"black\n" +
-                "print item 1 (palette \"blendsnow)");
+                "print item 1 (palette \"blendsnow)\n" +
+                "setpalette [[100 0 0]] setcolor 5 \"blue print last palette setpalette \"rainbow");
             Assert.Equal(Red, l[0]);
             Near("{0 50 100 100}", l[1], 0.5);
             Assert.Equal(new[] { Black, "100", "2", Blue, Blue }, l.Skip(2).Take(5).ToArray());
             Assert.True(int.Parse(l[7]) > 2);   // the rainbow palette is back
             Assert.Equal(Blue, l[8]);
             Near("{0.78 10.2 95.7 100}", l[9], 0.5);
+            Assert.Equal(Blue, l[10]);  // a colour set past the palette's end
 
             string errors;
             Pool.Type("setpc [1 2]", out errors);

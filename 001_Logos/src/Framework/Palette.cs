@@ -234,11 +234,12 @@ namespace Logos
     private static LogoArray GetArray(Dictionary<int, LogoColor> pal)
     {
       var arr = new LogoArray(pal.Count, false);
+      int i = 0;
 
-      foreach (var kvp in pal)
+      foreach (var kvp in new SortedDictionary<int, LogoColor>(pal)) // in index order; SETCOLOR may leave gaps
       {
         var c = kvp.Value;
-        arr[kvp.Key] = new LogoArray(CScale * c.R, CScale * c.G, CScale * c.B, CScale * c.A);
+        arr[i++] = new LogoArray(CScale * c.R, CScale * c.G, CScale * c.B, CScale * c.A);
       }
       return arr;
     }
