@@ -566,16 +566,17 @@ namespace Logos
       return acquired;
     }
 
-    public void Lock()
+    public bool Lock() // false: cancelled before the lock was taken
     {
       do
       {
         if( TryLock( 200 ) )
         {
-          break;
+          return true;
         }
 
       } while( !ct.IsCancellationRequested );
+      return false;
     }
 
     public void Unlock()

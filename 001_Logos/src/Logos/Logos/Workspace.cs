@@ -90,7 +90,8 @@ namespace Logos
         // collision processor
         public void OnTurtleCollision(TurtleControl other, Vector3 vdir, double tdist, double drest)
         {
-            other.Workspace.Lock();
+            if (!other.Workspace.Lock())
+                return;
             try
             {
 
