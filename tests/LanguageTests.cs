@@ -141,13 +141,15 @@ print (list infp 1 / 0 nanp 0 / 0 neginfp -1 / 0 posinfp 1 / 0 validnump 1 / 0 v
 print sum ""abc 3
 make ""lgM difference 0 7
 print modulo :lgM 3
+make ""lgF :lgM - 0.5
+print (list modulo :lgF 2 remainder :lgF 2)
 rerandom 3
 make ""lgR random 1000
 rerandom 3
 print (list (:lgR = random 1000) random 1 (random 3 3) (runif 2 2) (rnorm 5 0) pick [7 7])", out marks);
         Assert.Equal(new[] { "[5 6 6 12 24 3.5]", "[1 2 -1 1024 4 1 0 5 -3 4 -1]", "[8 1 14 20 2.5]",
             "[0.5 0.5 1 90 90 45]", "[0 1 0 0 0 0]", "[8 14 6 -1 16]", "[True True True True False True]",
-            "2", "[True 0 3 2 5 7]" }, lines);
+            "2", "[0.5 -1.5]", "[True 0 3 2 5 7]" }, lines);
         Assert.Equal(new[] { "\"abc: A number was expected." }, marks);
     }
 

@@ -77,8 +77,8 @@ namespace Logos
         expression = Expression.Constant(ConstValue, typeof(double));
         IsConstant = true;
       } else if (FirstToken.Hash == hashMod) {
-        Expression lhs = ParseIntValue(arg, wExpr);
-        Expression rhs = ParseIntValue(rArg, wExpr);
+        Expression lhs = ParseNumValue(arg, wExpr);
+        Expression rhs = ParseNumValue(rArg, wExpr);
         ParameterExpression a = Expression.Variable(lhs.Type, "a");
         ParameterExpression b = Expression.Variable(rhs.Type, "b");
         ParameterExpression r = Expression.Variable(lhs.Type, "r");
@@ -95,8 +95,8 @@ namespace Logos
             typeof(double));
       } else {
         expression = Expression.Convert(Expression.Modulo(
-                              ParseIntValue(arg, wExpr),
-                              ParseIntValue(rArg, wExpr)),
+                              ParseNumValue(arg, wExpr),
+                              ParseNumValue(rArg, wExpr)),
                               typeof(double));
       }
       RunType = ReturnType.Double;
