@@ -1118,7 +1118,7 @@ public partial class TurtleGrfx2DOutForm : PictureBox, Logos.ITurtleGrfxInOut
       {
       case ".jpg":   // lossy compression as a function of value given
          info = GetEncoderInfo("image/jpeg");
-         var ep2 = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality,150L);        // default or fast compression (as a function of value given)
+         var ep2 = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality,100L);        // default or fast compression (as a function of value given)
          eps.Param[0] = ep2;
          break;
       case ".tif":   // lossless compression
