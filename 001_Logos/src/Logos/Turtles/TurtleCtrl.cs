@@ -374,7 +374,7 @@ namespace Logos
             Workspace w = W;
             object result = null;
             bool ran = false;
-            if (State != TState.CLOSED && LockW(w))
+            if (State != TState.CLOSED && w.Lock())
             {
                 lock (sync) if (State == TState.READY) State = TState.RUNNING;
                 ran = true;
@@ -390,13 +390,6 @@ namespace Logos
             }
             done?.Invoke(ran, result);
             return result;
-        }
-
-        static bool LockW(Workspace w)
-        {
-            while (!w.TryLock(200))
-                if (w.IsCancellationRequested()) return false;
-            return true;
         }
 
         /// <summary>
@@ -693,7 +686,7 @@ namespace Logos
         object Remote(Func<Workspace, object> call)
         {
             Workspace w = W;
-            if (State == TState.CLOSED || !LockW(w)) throw new LogoRunException(string.Format(TurtleCtrlNames.TurtleNotFound, this));
+            if (State == TState.CLOSED || !w.Lock()) throw new LogoRunException(string.Format(TurtleCtrlNames.TurtleNotFound, this));
             try { return call(w); }
             finally
             {
